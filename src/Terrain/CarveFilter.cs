@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace CrossverseCards.Terrain
+{
+    /// <summary>
+    /// ThinOnly narrows carving, while All applies no filter.
+    /// </summary>
+    public enum CarveFilter { All, ThinOnly }
+}
