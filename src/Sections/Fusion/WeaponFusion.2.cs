@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace CrossverseCards.Sections.Fusion;
 
+// These two cards repeat WeaponFusion.cs's copies, which match the code; only those are built.
+#if WF_PIECE_DUPLICATES
 /// <summary>
 /// One card per fusion; the effect type parameter supplies the behaviour, and this class only
 /// supplies the art key, title, text, stats and theme shown on the card.
@@ -82,6 +84,7 @@ public class WfBladewingCard : WfCard<WfBladewingEffect>
 		return CardThemeColor.CardThemeColorType.FirepowerYellow;
 	}
 }
+#endif
 /// <summary>
 /// Ricochet only fires on a Discharge beam when that beam ends on a wall; Razor cuts always
 /// qualify.

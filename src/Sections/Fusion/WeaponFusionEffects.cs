@@ -98,7 +98,7 @@ public abstract class WfEffect : Technique
 					readyAt = Time.time + Mathf.Max(0.15f, Cooldown);
 					// Only a cut starts the combo window; any other kind clears it, so one cut
 					// unlocks at most one throw.
-					lastCutAt = ((a.Kind == WfKind.Cut) ? Time.time : (-10f));
+					lastCutAt = ((a.Kind == WfKind.Slash) ? Time.time : (-10f));
 					// Only the local owner reaches this line, so each attack is sent once, not
 					// once for every client.
 					WfNet.Fire(player, Fusion.Index, a);

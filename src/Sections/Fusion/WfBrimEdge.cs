@@ -28,7 +28,7 @@ namespace CrossverseCards.Sections.Fusion
             c.len = Mathf.Clamp(WfCfg.BeLength.Value, 1, 20) * Mathf.Lerp(0.9f, 1.15f, WfRiders.Grow(s));
             c.width = Mathf.Max(0.1f, WfCfg.BeWidth.Value);
             c.damage = Mathf.Max(0, WfCfg.BeDamage.Value) * s.K * s.Scale;
-            c.strip = new WfStrip(WfColors.Blood, WfColors.BloodCore, 16, solid: true);
+            c.strip = new WfStrip(WfColors.Blood, WfColors.BloodCore, 16, false);
             Sfx.Play("wf_brim", 0.85f, Random.Range(0.97f, 1.06f));
             // Tick at zero draws the blade on the spawn frame, before the first Update.
             c.Tick(0);

@@ -158,7 +158,7 @@ namespace CrossverseCards.Sections.Fusion
             {
                 // Homing starts only after the straight beat, and only toward an enemy within seek
                 // range; otherwise the heading is kept.
-                var p = WfUtil.Nearest(s.P, pos, seek);
+                var p = WfUtil.Nearest(s.P, pos, seek, false);
                 if (p != null)
                 {
                     var to = (Vector2)p.transform.position - pos;
@@ -226,7 +226,7 @@ namespace CrossverseCards.Sections.Fusion
             // and the crow is moved there too.
             if (!CxAim.Clear(WfRiders.Head(s.P), pos)) pos = WfRiders.Head(s.P);
 
-            var t = WfUtil.Nearest(s.P, pos, len, preferAim: true);
+            var t = WfUtil.Nearest(s.P, pos, len, true);
             // With no target within the line's length, the line fires down the shot's heading.
             Vector2 v = t != null ? ((Vector2)t.transform.position - pos).normalized : s.Dir;
             dir = v;

@@ -63,7 +63,7 @@ namespace CrossverseCards.Sections.Fusion
             if (zapT <= 0)
             {
                 zapT = Mathf.Max(0.08f, WfCfg.OoZapInterval.Value);
-                var t = WfUtil.Nearest(s.P, pos, Mathf.Max(1f, WfCfg.OoZapRange.Value), preferAim: true);
+                var t = WfUtil.Nearest(s.P, pos, Mathf.Max(1f, WfCfg.OoZapRange.Value), true);
                 if (t != null)
                 {
                     var tp = (Vector2)t.transform.position;

@@ -224,7 +224,7 @@ namespace CrossverseCards.Sections.HadesII
             {
                 float a = i * 45f + Random.Range(-10f, 10f);
                 Vector2 drift = new Vector2(Mathf.Cos(a * Mathf.Deg2Rad), Mathf.Sin(a * Mathf.Deg2Rad)) * Random.Range(5f, 9f);
-                Fx.Drift(flame, at, drift, Random.Range(0.5f, 0.8f), i % 2 == 0 ? HzColors.Frostfire : HzColors.Flame, 0.45f);
+                Fx.Drift(flame, at, drift, Random.Range(0.5f, 0.8f), i % 2 == 0 ? HzColors.Frostfire : HzColors.Flame, 0.45f, 0f);
             }
             Fx.Sparks(at, Vector2.up, 360f, 20, 6f, 16f, HzColors.Flame, 0.4f, 0.14f);
             Fx.Shake(Vector2.up * 1f);

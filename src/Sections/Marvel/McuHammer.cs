@@ -123,7 +123,7 @@ public class McuHammer : MonoBehaviour
             // The hammer is pulled back half a hit radius from the wall, so the homeward leg
             // starts clear of the terrain.
             pos = wallAt - dir * (HitRadius * 0.5f);
-            Fx.Sparks(pos, -dir, 120f, 10, 5f, 12f, McuColors.Steel);
+            Fx.Sparks(pos, -dir, 120f, 10, 5f, 12f, McuColors.Steel, 0.25f);
             OwnerTurn();
             return;
         }

@@ -148,7 +148,7 @@ public class McuRepulsor : BlockTechnique, IMcuGauge
         Fx.Ring(origin, 0.2f, 1.6f, McuColors.A(Color.white, 0.9f), 0.2f);
         for (int i = 1; i <= 3; i++)
             Fx.Ring(Vector2.Lerp(origin, end, i / 4f), width * 0.4f, width * 1.4f, McuColors.A(McuColors.Repulsor, 0.7f), 0.22f + i * 0.03f);
-        if (hitWall) Fx.Sparks(end, -dir, 120f, 12, 5f, 13f, McuColors.Repulsor);
+        if (hitWall) Fx.Sparks(end, -dir, 120f, 12, 5f, 13f, McuColors.Repulsor, 0.35f);
         Fx.Flash(end, 1.6f, McuColors.A(McuColors.Repulsor, 0.8f));
         Fx.Shake(dir * 0.6f);
     }

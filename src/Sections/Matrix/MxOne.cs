@@ -94,7 +94,7 @@ public class MxOne : Technique
         {
             aura = Fx.MakeSprite("XV_MxOneAura", Visuals.GlowSprite, MxColors.A(MxColors.Green, 0.15f), 11);
             ring = Fx.MakeSprite("XV_MxOneRing", Fx.RingSprite, MxColors.A(MxColors.Pale, 0.2f), 12);
-            BodyVisibility.SortWithBody(player, aura, forward: true);
+            BodyVisibility.SortWithBody(player, aura, false);
         }
         aura.enabled = ring.enabled = show;
         if (!show)

@@ -138,7 +138,7 @@ namespace CrossverseCards.Sections.Matrix
                     // the drone aims at its own slot.
                     d.Pos = Vector2.Lerp(d.From, aim, Mathf.Clamp01(d.T * d.T));
                     if (vis && Random.value < 0.6f)
-                        Fx.Spawn(Visuals.GlowSprite, d.Pos, 0f, 0.5f, DartTime, MxColors.A(MxColors.Red, 0.5f), DartTime);
+                        Fx.Spawn(Visuals.GlowSprite, d.Pos, 0f, 0.5f, DartTime, MxColors.A(MxColors.Red, 0.5f), DartTime, 12);
                     if (d.T >= 1f) Arrive(d);
                 }
                 else if (d.State == 2)

@@ -300,7 +300,7 @@ namespace CrossverseCards.Sections.StarWars
             Fx.Flash(t0, 1.6f, SwColors.A(this.color, 0.55f * die), 0.08f);
             if (UnityEngine.Random.value < 0.5f)
                 Fx.Sparks(t0, -dir0, spread: 160f, count: 3, speedMin: 3f, speedMax: 9f,
-                          color: Color.Lerp(this.color, Color.white, 0.5f), grav: 0.2f, lifeSec: 0.09f);
+                          color: Color.Lerp(this.color, Color.white, 0.5f), life: 0.09f);
 
             // The chain proper - between the actual entities, so the arcs move with them.
             for (int t = 1; t < this.targets.Count && (t + 1) < this.arcs.Count; t++)

@@ -130,7 +130,7 @@ namespace CrossverseCards.Sections.StarWars
 
             // Debris streaming along the pull toward the caster.
             Fx.Sparks(tPos, toCaster, spread: 60f, count: 10, speedMin: 6f, speedMax: 16f,
-                      color: col, grav: 0.35f, lifeSec: 0.11f);
+                      color: col, life: 0.11f);
             Sfx.Play("sw_pull", 0.85f, UnityEngine.Random.Range(0.95f, 1.05f));
         }
     }

@@ -201,8 +201,7 @@ namespace CrossverseCards.Sections.StarWars
                 speedMin:  10f,
                 speedMax:  26f,
                 color:     SwColors.A(SwColors.Force, 0.85f),
-                grav:      0.4f,
-                lifeSec:   0.13f);
+                life:      0.13f);
 
             // Screen shake along the push.
             Fx.Shake(aim * 1.2f);

@@ -197,7 +197,7 @@ namespace CrossverseCards.Sections.StarWars
                 // When the players overlap, the direction falls back to the swing aim so the
                 // knockback still has a direction.
                 Vector2 nrm = dist > 0.01f ? to / dist : swingAim;
-                HitPlayer(e, nrm, dmg, stun: 0f, drain: 0.25f);
+                HitPlayer(e, nrm, dmg, 0f, 0.25f);
                 SwNet.Launch(e, (nrm + Vector2.up * 0.3f).normalized * Mathf.Max(0f, SwCfg.LsKnock.Value), 0.35f);
                 SwSaberCutFx(player.playerID, e.playerID);
                 if (Players.Networked) UnboundLib.NetworkingManager.RPC_Others(typeof(SwLightsaberEffect), nameof(SwSaberCutFx),

@@ -50,7 +50,7 @@ public class SwSaberSwingFx : MonoBehaviour
         float side = aim.x >= 0f ? 1f : -1f;
         f.a0 = aimAngle + 105f * side;
         f.a1 = aimAngle - 105f * side;
-        f.blade = new SwBlade(19, depth: true);
+        f.blade = new SwBlade(19, withHilt: true);
         ByPlayer[p.playerID] = f;
 
         if (BodyVisibility.Visible(p))

@@ -70,7 +70,7 @@ public class SwThrownSaber : MonoBehaviour
         f.damage = damage;
         f.color = SwColors.Saber(p);
         f.hot = SwLightsaberEffect.Kyber(p);
-        f.blade = new SwBlade(19, depth: true);
+        f.blade = new SwBlade(19, withHilt: true);
         f.aura = Fx.MakeSprite("XV_SwThrowAura", SwSprites.Glow, SwColors.A(f.color, 0.25f), 15);
         ByOwner[p.playerID] = f;
         Sfx.Play("sw_ignite", 0.4f, 1.1f);

@@ -1,0 +1,173 @@
+// Stand-in for the JJKCards mod (another ROUNDS card mod), written from Crossverse Cards' callers
+// only: its BepInEx plug-in and two gun-replacing weapon cards, "Black Bird" and "Energy Discharge",
+// whose effect components carry the methods WEAPON FUSION patches by name
+// (JJKCards.Kits.BlackBirdEffect.MakeBird, DischargeEffect.RPCA_Beam).
+using System.Runtime.CompilerServices;
+using BepInEx;
+using JJKCards.Cards;
+using UnboundLib.Cards;
+using UnityEngine;
+
+namespace JJKCards
+{
+    [BepInPlugin(ModId, ModName, Version)]
+    public class JJKPlugin : BaseUnityPlugin
+    {
+        public const string ModId = "standin.rounds.jjkcards";
+        public const string ModName = "JJKCards";
+        public const string Version = "1.0.0";
+
+        private void Start()
+        {
+            CustomCard.BuildCard<BlackBirdCard>();
+            CustomCard.BuildCard<EnergyDischargeCard>();
+            Logger.LogInfo("built Black Bird, Energy Discharge");
+        }
+    }
+}
+
+namespace JJKCards.Cards
+{
+    /// A weapon card: it locks the gun to its default (the weapon replaces it) and puts its effect
+    /// on the player who picks it.
+    public abstract class WeaponCard<T> : CustomCard where T : Component
+    {
+        public override void SetupCard(CardInfo cardInfo, Gun gun, ApplyCardStats cardStats, CharacterStatModifiers statModifiers)
+        {
+            gun.lockGunToDefault = true;
+            cardInfo.allowMultiple = false;
+        }
+        public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
+        {
+            if (player.GetComponent<T>() == null) player.gameObject.AddComponent<T>();
+        }
+        public override void OnRemoveCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
+        {
+            T effect = player.GetComponent<T>();
+            if (effect != null) Destroy(effect);
+        }
+        protected override CardInfo.Rarity GetRarity() => CardInfo.Rarity.Rare;
+        protected override GameObject GetCardArt() => null;
+        public override string GetModName() => JJKPlugin.ModName;
+        protected static CardInfoStat Stat(string stat, string amount) => new CardInfoStat { positive = true, stat = stat, amount = amount };
+    }
+
+    public class BlackBirdCard : WeaponCard<Kits.BlackBirdEffect>
+    {
+        protected override string GetTitle() => "Black Bird";
+        protected override string GetDescription() => "Your bullets become black birds: they fly without falling and steer toward the nearest foe.";
+        protected override CardInfoStat[] GetStats() => new[] { Stat("Damage", "+25%"), Stat("Homing", "Yes") };
+        protected override CardThemeColor.CardThemeColorType GetTheme() => CardThemeColor.CardThemeColorType.EvilPurple;
+    }
+
+    public class EnergyDischargeCard : WeaponCard<Kits.DischargeEffect>
+    {
+        protected override string GetTitle() => "Energy Discharge";
+        protected override string GetDescription() => "Your gun fires an instant beam to the first wall, hitting the first foe on it.";
+        protected override CardInfoStat[] GetStats() => new[] { Stat("Beam Dmg", "35"), Stat("Range", "25") };
+        protected override CardThemeColor.CardThemeColorType GetTheme() => CardThemeColor.CardThemeColorType.TechWhite;
+    }
+}
+
+namespace JJKCards.Kits
+{
+    /// On the player: every shot of the owner's gun goes through the weapon.
+    public abstract class WeaponEffect : MonoBehaviour
+    {
+        protected Player player;
+        protected CharacterData data;
+        private Gun gun;
+
+        protected virtual void Awake() { player = GetComponent<Player>(); data = GetComponent<CharacterData>(); }
+        private void OnEnable()
+        {
+            gun = data != null && data.weaponHandler != null ? data.weaponHandler.gun : null;
+            if (gun != null) gun.ShootPojectileAction += Shot;
+        }
+        private void OnDisable() { if (gun != null) gun.ShootPojectileAction -= Shot; gun = null; }
+        private void Shot(GameObject bullet) { if (!data.dead) Attack(bullet); }
+        protected abstract void Attack(GameObject bullet);
+
+        protected Vector2 Aim()
+        {
+            Vector2 a = data.input != null ? (Vector2)data.input.aimDirection : Vector2.zero;
+            if (a.sqrMagnitude < 0.01f) a = data.aimDirection;
+            return a.sqrMagnitude < 0.01f ? Vector2.right : a.normalized;
+        }
+    }
+
+    /// Black Bird: each shot's bullet becomes a bird.
+    public class BlackBirdEffect : WeaponEffect
+    {
+        public float speed = 30f, damageMultiplier = 1.25f, turnDegrees = 180f;
+
+        protected override void Attack(GameObject bullet) => MakeBird(bullet);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void MakeBird(GameObject bullet)
+        {
+            bullet.name = "JJK_BlackBird";
+            var move = bullet.GetComponent<MoveTransform>();
+            move.gravity = 0f;
+            move.velocity = move.velocity.normalized * speed;
+            bullet.GetComponent<ProjectileHit>().damage *= damageMultiplier;
+            bullet.AddComponent<BirdFlight>().Set(player, turnDegrees);
+        }
+    }
+
+    /// Steers a bird toward the nearest living foe.
+    public class BirdFlight : MonoBehaviour
+    {
+        private Player owner;
+        private float turn;
+        internal void Set(Player p, float degreesPerSecond) { owner = p; turn = degreesPerSecond; }
+
+        private void Update()
+        {
+            var move = GetComponent<MoveTransform>();
+            Player target = null;
+            float best = float.MaxValue;
+            foreach (Player p in PlayerManager.instance.players)
+            {
+                if (p == null || p == owner || p.data.dead || (owner != null && p.teamID == owner.teamID)) continue;
+                float d = (p.transform.position - transform.position).sqrMagnitude;
+                if (d < best) { best = d; target = p; }
+            }
+            if (move == null || target == null) return;
+            Vector3 want = (target.transform.position - transform.position).normalized * move.velocity.magnitude;
+            move.velocity = Vector3.RotateTowards(move.velocity, want, turn * Mathf.Deg2Rad * Time.deltaTime, 0f);
+        }
+    }
+
+    /// Energy Discharge: each shot is an instant beam from the hand along the aim to the first terrain
+    /// (or 25 units); the bullet is spent.
+    public class DischargeEffect : WeaponEffect
+    {
+        public float range = 25f, damage = 35f, width = 0.3f;
+
+        protected override void Attack(GameObject bullet)
+        {
+            Destroy(bullet);
+            Vector2 aim = Aim();
+            Vector2 origin = (Vector2)transform.position + aim * 0.6f;
+            RaycastHit2D wall = Physics2D.Raycast(origin, aim, range, LayerMask.GetMask("Default"));
+            Vector2 end = wall ? wall.point : origin + aim * range;
+            RPCA_Beam(player.playerID, origin.x, origin.y, end.x, end.y, 1f, width);
+        }
+
+        /// The beam: the first foe whose body it crosses takes damage scaled by power.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RPCA_Beam(int playerID, float ox, float oy, float ex, float ey, float power, float width)
+        {
+            Player shooter = PlayerManager.instance.GetPlayerWithID(playerID);
+            Vector2 origin = new Vector2(ox, oy), line = new Vector2(ex, ey) - origin;
+            foreach (RaycastHit2D h in Physics2D.RaycastAll(origin, line, line.magnitude + width, LayerMask.GetMask("Player")))
+            {
+                Player p = h.collider.GetComponentInParent<Player>();
+                if (p == null || p == shooter || p.data.dead || (shooter != null && p.teamID == shooter.teamID)) continue;
+                p.data.healthHandler.CallTakeDamage(line.normalized * damage * power, h.point, gameObject, shooter);
+                break;
+            }
+        }
+    }
+}
