@@ -242,6 +242,7 @@ internal static class Host
                     p.data.healthHandler.Revive();
                     p.transform.position = spawns[p.playerID % spawns.Length];
                 }
+                Engine.Frame();
             }
             Console.WriteLine($"{T} === POINT {point}: battle start");
             GameModeManager.TriggerHook(GameModeHooks.HookBattleStart);
@@ -293,8 +294,8 @@ internal static class Host
         input.jumpIsPressed = input.jumpWasPressed || (f >= 40 && f < 80);
         // Block: once, a double tap after the cooldown, and a press while it recharges.
         input.shieldWasPressed = f == 90 || f == 96 || f == 120;
-        // Shooting: a press every half second; the gun fires when ready.
-        input.shootWasPressed = f % 30 == 5;
-        input.shootIsPressed = f % 30 >= 5 && f % 30 < 8;
+        // Shooting: a press every second; the gun fires when ready.
+        input.shootWasPressed = f % 60 == 5;
+        input.shootIsPressed = f % 60 >= 5 && f % 60 < 8;
     }
 }

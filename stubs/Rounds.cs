@@ -396,6 +396,7 @@ public class Gun : MonoBehaviour
     {
         sinceAttack += Time.deltaTime;
         CharacterData data = player != null ? player.data : null;
+        if (data != null && data.aimDirection != Vector3.zero) transform.rotation = Quaternion.FromToRotation(Vector3.right, data.aimDirection);
         if (data == null || data.dead || data.input == null || data.input.stunnedInput || data.input.silencedInput) return;
         if (data.input.shootWasPressed || data.input.shootIsPressed) Attack(0f);
     }
@@ -440,7 +441,7 @@ public class Gun : MonoBehaviour
         hit.reflects = reflects;
         var move = obj.GetComponent<MoveTransform>();
         move.velocity = obj.transform.right * 55f * projectileSpeed;
-        move.gravity = 30f * gravity;
+        move.gravity = 10f * gravity;
         move.simulationSpeed = projectielSimulatonSpeed;
         move.spread = spread;
     }
@@ -455,7 +456,7 @@ public class SpawnedAttack : MonoBehaviour
 public class MoveTransform : MonoBehaviour
 {
     public Vector3 velocity;
-    public float gravity = 30f;
+    public float gravity = 10f;
     public float drag;
     public float spread;
     public float distanceTravelled;

@@ -97,8 +97,9 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToArray()) DestroyNow(c);
+                foreach (Component c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
                 go.m_Destroyed = true;
+                go.transform.m_Destroyed = true;
                 go.transform.SetParent(null, false);
                 Live.Remove(go);
             }

@@ -68,7 +68,7 @@ namespace CrossverseCards.Maps
         public int Ease;
     }
 
-    /// <summary>A rope between two points; no map has one yet.</summary>
+    /// <summary>A rope; no map has one yet, so it carries no values.</summary>
     internal sealed class MapKitRope
     {
     }
