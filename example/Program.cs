@@ -252,7 +252,11 @@ internal static class Host
                 Drive(a, b, f);
                 Drive(b, a, f + 45);
                 Engine.Frame();
-                if ((f + 1) % 60 == 0) foreach (Player p in new[] { a, b }) Status(p);
+                if ((f + 1) % 60 == 0)
+                {
+                    foreach (Player p in new[] { a, b }) Status(p);
+                    MapMotion();
+                }
                 if (a.data.dead || b.data.dead) break;
             }
             Console.WriteLine($"{T} === POINT {point}: point end");
@@ -261,6 +265,22 @@ internal static class Host
         }
         foreach (Player p in new[] { a, b })
             Console.WriteLine($"END {Name(p)} hp {p.data.health:0.0}/{p.data.maxHealth:0.0}{(p.data.dead ? " dead" : "")}");
+    }
+
+    private static readonly Dictionary<Transform, (Vector3, float)> lastPose = new Dictionary<Transform, (Vector3, float)>();
+
+    /// <summary>Prints the map pieces that moved or turned since the last second.</summary>
+    private static void MapMotion()
+    {
+        if (MapsExtended.LoadedRoot == null) return;
+        foreach (Transform t in MapsExtended.LoadedRoot.transform)
+        {
+            if (t.GetComponent<Collider2D>() == null) continue;
+            var pose = (t.position, t.eulerAngles.z);
+            if (lastPose.TryGetValue(t, out var was) && (was.Item1 != pose.Item1 || Mathf.Abs(Mathf.DeltaAngle(was.Item2, pose.Item2)) > 0.01f))
+                Console.WriteLine($"{T} MAP {t.name} moved to {(Vector2)t.position} rot {pose.Item2:0.0}");
+            lastPose[t] = pose;
+        }
     }
 
     private static void Status(Player p)
