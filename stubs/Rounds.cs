@@ -153,7 +153,11 @@ public class CharacterStatModifiers : MonoBehaviour
     public Action<Vector2, bool> DealtDamageAction;
     private CharacterData data;
 
+    /// <summary>Slow from bullets that hit (Gun.slow), fading over about a second.</summary>
+    public float slowSlow;
     private void Awake() => data = GetComponent<CharacterData>();
+    private void Update() => slowSlow = Mathf.MoveTowards(slowSlow, 0f, Time.deltaTime * 0.3f);
+    public void RPCA_AddSlow(float slowAmount, bool isFastSlow = false) => slowSlow = Mathf.Max(slowSlow, slowAmount);
 
     internal void ConfigureMassAndSize()
     {
@@ -555,6 +559,8 @@ public class ProjectileHit : MonoBehaviour
             Vector2 dir = vel.sqrMagnitude > 0f ? vel.normalized : -hitNormal;
             p.data.healthHandler.CallTakeDamage(dir * damage * dealDamageMultiplierr, hitPoint, ownWeapon, ownPlayer);
             if (force != 0f) p.data.healthHandler.TakeForce(dir * force * 10f, ForceMode2D.Impulse, false, false, 0.1f);
+            Gun g = ownWeapon != null ? ownWeapon.GetComponent<Gun>() : null;
+            if (g != null && g.slow > 0f) p.data.stats.RPCA_AddSlow(g.slow);
         }
         var move = GetComponent<MoveTransform>();
         if (p == null && reflects > 0 && move != null)
@@ -645,7 +651,7 @@ public class PlayerMovement : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Move(Vector2 direction)
     {
-        float speed = 10f * data.stats.movementSpeed * (1f - Mathf.Clamp01(data.stats.slow));
+        float speed = 10f * data.stats.movementSpeed * (1f - Mathf.Clamp01(data.stats.slow + data.stats.slowSlow));
         Vector2 v = data.playerVel.Velocity;
         float wanted = direction.x * speed;
         float dx = Mathf.Clamp(wanted - v.x, -force * Time.fixedDeltaTime / 10f, force * Time.fixedDeltaTime / 10f);
