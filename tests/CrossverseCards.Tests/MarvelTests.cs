@@ -43,6 +43,20 @@ namespace CrossverseCards.Tests
             Assert.Equal(100f - 32f, b.data.health, 1);
         }
 
+        [Fact]
+        public void MjolnirWithStormbreakerStrikesWithBiggerLightningAndArcsToAnotherEnemy()
+        {
+            var (a, b) = Game.Fresh();
+            Player c = PlayerManager.instance.CreatePlayer(1, new Vector2(12f, -3.5f));
+            Game.Give(a, "Mjolnir", "Stormbreaker");
+            Game.Frames(2);
+            Game.Aim(a, b);
+            Block(a);
+            Game.Frames(20);
+            Assert.Equal(100f - 30f - 40f, b.data.health, 1);   // hammer 30, lightning 22 + 18
+            Assert.Equal(100f - 16f, c.data.health, 1);         // one arc on to the next enemy
+        }
+
         [Theory]
         [InlineData(1, 32f)]
         [InlineData(2, 48f)]
