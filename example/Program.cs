@@ -292,7 +292,7 @@ internal static class Host
 
     /// <summary>
     /// One fixed rhythm that holds every input the cards read, over a 3 s cycle: aim at the other player;
-    /// walk toward them (away when close), with a double tap left or right; a jump, a mid-air jump, a
+    /// walk toward them (away when close, but rushing into reach once), with a double tap left or right; a jump, a mid-air jump, a
     /// mid-air press with no jumps left and a held jump in mid-air; a block, a double-tap block and a
     /// press while the block recharges; shooting.
     /// </summary>
@@ -304,6 +304,8 @@ internal static class Host
         input.aimDirection = to.sqrMagnitude > 0f ? (Vector3)to.normalized : Vector3.right;
         float toward = Mathf.Sign(to.x);
         float walk = Mathf.Abs(to.x) > 7f ? toward : -toward;
+        // A rush into melee reach each cycle.
+        if (f >= 100 && f < 145) walk = Mathf.Abs(to.x) > 1.5f ? toward : 0f;
         // The double tap: press, release, press within a quarter second.
         if (f >= 150 && f < 153) walk = toward;
         else if (f >= 153 && f < 157) walk = 0f;
