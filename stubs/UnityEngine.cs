@@ -23,6 +23,9 @@ namespace UnityEngine
         /// <summary>Runs one frame of 1/60 s (scaled by Time.timeScale).</summary>
         public static void Frame()
         {
+            // Destroys asked for between frames (the host's hooks) land before this frame's updates.
+            foreach (var d in pendingDestroy.ToArray())
+                if (d.at <= Time.time) { pendingDestroy.Remove(d); DestroyNow(d.obj); }
             Time.frameCount++;
             Time.unscaledDeltaTime = 1f / 60f;
             Time.unscaledTime += Time.unscaledDeltaTime;
