@@ -268,6 +268,7 @@ public class HealthHandler : MonoBehaviour
         data.health = data.maxHealth;
         isRespawning = false;
         flyingFor = 0f;
+        if (data.block != null) data.block.ResetCD(false);
         OnRevived?.Invoke(data.player);
     }
 }
