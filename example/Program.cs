@@ -306,8 +306,9 @@ internal static class Host
         float walk = Mathf.Abs(to.x) > 7f ? toward : -toward;
         // A rush into melee reach each cycle.
         if (f >= 100 && f < 145) walk = Mathf.Abs(to.x) > 1.5f ? toward : 0f;
-        // The double tap: press, release, press within a quarter second.
-        if (f >= 150 && f < 153) walk = toward;
+        // The double tap: from rest, press, release, press within a quarter second.
+        if (f >= 146 && f < 150) walk = 0f;
+        else if (f >= 150 && f < 153) walk = toward;
         else if (f >= 153 && f < 157) walk = 0f;
         else if (f >= 157 && f < 162) walk = toward;
         input.direction = new Vector3(walk, 0f, 0f);
