@@ -529,6 +529,8 @@ public class ProjectileHit : MonoBehaviour
             if (h.collider.isTrigger) continue;
             transform.position = h.point;
             Hit(HitInfo.GetHitInfo(h), false);
+            // A hit on a player that Hit let through (the bullet lives on) keeps it flying.
+            if (!done && p != null) { transform.position = from; continue; }
             return true;
         }
         return false;

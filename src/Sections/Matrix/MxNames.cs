@@ -30,7 +30,7 @@ namespace CrossverseCards.Sections.Matrix
         /// </summary>
         internal static readonly string[] All = new string[]
         {
-            RedPill, BluePill, Dodge, Spoon, KungFu, Replication, Sentinel, Leap, CodeRain, Stop, One, Emp, Glitch,
+            RedPill, BluePill, Dodge, Spoon, KungFu, Replication, Sentinel, Leap, CodeRain, Stop, One, Emp, Glitch, BulletTime,
         };
     }
 }
