@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using BepInEx;
 using BepInEx.Logging;
-using UnboundLib;
 using UnboundLib.GameModes;
 using UnboundLib.Utils;
 using UnityEngine;
@@ -14,11 +11,10 @@ using Xunit;
 
 namespace CrossverseCards.Tests
 {
-    /// <summary>Starts the plug-in once, the way the example does, and sets up fresh battles.</summary>
+    /// <summary>Starts the plug-in once through the example's own start, and sets up fresh battles.</summary>
     internal static class Game
     {
         internal static string ConfigDir;
-        internal static readonly System.Collections.Generic.List<string> Log = new System.Collections.Generic.List<string>();
         private static bool booted;
 
         internal static void Boot()
@@ -26,24 +22,13 @@ namespace CrossverseCards.Tests
             if (booted) return;
             booted = true;
             ConfigDir = Path.Combine(Path.GetTempPath(), "xv-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(ConfigDir);
-            Paths.ConfigPath = ConfigDir;
-            ManualLogSource.Sink = (level, source, text) => { lock (Log) Log.Add(level + ": " + text); };
-            UnityEngine.Debug.Sink = text => { lock (Log) Log.Add(text); };
-            new GameObject("PlayerManager").AddComponent<PlayerManager>();
-            new GameObject("CardChoice").AddComponent<CardChoice>();
-            new GameObject("MainCamera").AddComponent<MainCam>();
-            new GameObject("Unbound").AddComponent<Unbound>();
-            var loader = new GameObject("BepInEx_Manager");
-            foreach (string mod in new[] { "RedRisingCards", "JJKCards", "MultiverseCards", "CrossverseCards" })
-            {
-                Assembly asm;
-                try { asm = Assembly.Load(mod); }
-                catch (FileNotFoundException) { continue; }
-                foreach (Type t in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
-                    loader.AddComponent(t);
-            }
-            Engine.Frame();
+            Host.Boot(ConfigDir, true);
+            ManualLogSource.Sink = (level, source, text) => { };
+            UnityEngine.Debug.Sink = text => { };
+            HealthHandler.OnDamaged = null;
+            HealthHandler.OnHealed = null;
+            HealthHandler.OnDied = HealthHandler.OnRevived = null;
+            AudioSource.OnPlay = null;
         }
 
         /// <summary>A fresh floor and two players (team 0 on the left, team 1 on the right).</summary>
