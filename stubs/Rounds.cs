@@ -599,6 +599,8 @@ public class PlayerVelocity : MonoBehaviour
     private void FixedUpdate()
     {
         if (!simulated || data.dead) return;
+        // Out of the map's bounds: the game kills a player who falls out.
+        if (transform.position.y < -60f) { data.healthHandler.RPCA_Die(Vector2.down); return; }
         float dt = Time.fixedDeltaTime;
         velocity.x -= velocity.x * Mathf.Clamp01((data.isGrounded ? 8f : 1.5f) * dt);
         Vector2 pos = (Vector2)transform.position + velocity * dt;
