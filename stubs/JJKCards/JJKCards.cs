@@ -7,6 +7,7 @@ using BepInEx;
 using JJKCards.Cards;
 using UnboundLib.Cards;
 using UnityEngine;
+using WeaponKit;
 
 namespace JJKCards
 {
@@ -28,30 +29,6 @@ namespace JJKCards
 
 namespace JJKCards.Cards
 {
-    /// A weapon card: it locks the gun to its default (the weapon replaces it) and puts its effect
-    /// on the player who picks it.
-    public abstract class WeaponCard<T> : CustomCard where T : Component
-    {
-        public override void SetupCard(CardInfo cardInfo, Gun gun, ApplyCardStats cardStats, CharacterStatModifiers statModifiers)
-        {
-            gun.lockGunToDefault = true;
-            cardInfo.allowMultiple = false;
-        }
-        public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
-        {
-            if (player.GetComponent<T>() == null) player.gameObject.AddComponent<T>();
-        }
-        public override void OnRemoveCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
-        {
-            T effect = player.GetComponent<T>();
-            if (effect != null) Destroy(effect);
-        }
-        protected override CardInfo.Rarity GetRarity() => CardInfo.Rarity.Rare;
-        protected override GameObject GetCardArt() => null;
-        public override string GetModName() => JJKPlugin.ModName;
-        protected static CardInfoStat Stat(string stat, string amount) => new CardInfoStat { positive = true, stat = stat, amount = amount };
-    }
-
     public class BlackBirdCard : WeaponCard<Kits.BlackBirdEffect>
     {
         protected override string GetTitle() => "Black Bird";
@@ -71,31 +48,6 @@ namespace JJKCards.Cards
 
 namespace JJKCards.Kits
 {
-    /// On the player: every shot of the owner's gun goes through the weapon.
-    public abstract class WeaponEffect : MonoBehaviour
-    {
-        protected Player player;
-        protected CharacterData data;
-        private Gun gun;
-
-        protected virtual void Awake() { player = GetComponent<Player>(); data = GetComponent<CharacterData>(); }
-        private void OnEnable()
-        {
-            gun = data != null && data.weaponHandler != null ? data.weaponHandler.gun : null;
-            if (gun != null) gun.ShootPojectileAction += Shot;
-        }
-        private void OnDisable() { if (gun != null) gun.ShootPojectileAction -= Shot; gun = null; }
-        private void Shot(GameObject bullet) { if (!data.dead) Attack(bullet); }
-        protected abstract void Attack(GameObject bullet);
-
-        protected Vector2 Aim()
-        {
-            Vector2 a = data.input != null ? (Vector2)data.input.aimDirection : Vector2.zero;
-            if (a.sqrMagnitude < 0.01f) a = data.aimDirection;
-            return a.sqrMagnitude < 0.01f ? Vector2.right : a.normalized;
-        }
-    }
-
     /// Black Bird: each shot's bullet becomes a bird.
     public class BlackBirdEffect : WeaponEffect
     {

@@ -6,6 +6,7 @@ using BepInEx;
 using MultiverseCards.Cards;
 using UnboundLib.Cards;
 using UnityEngine;
+using WeaponKit;
 
 namespace MultiverseCards
 {
@@ -26,31 +27,12 @@ namespace MultiverseCards
 
 namespace MultiverseCards.Cards
 {
-    /// A weapon card: it locks the gun to its default (brimstone replaces it) and puts the effect on
-    /// the player who picks it.
-    public class AzazelsSoulCard : CustomCard
+    public class AzazelsSoulCard : WeaponCard<Kits.AzazelEffect>
     {
-        public override void SetupCard(CardInfo cardInfo, Gun gun, ApplyCardStats cardStats, CharacterStatModifiers statModifiers)
-        {
-            gun.lockGunToDefault = true;
-            cardInfo.allowMultiple = false;
-        }
-        public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
-        {
-            if (player.GetComponent<Kits.AzazelEffect>() == null) player.gameObject.AddComponent<Kits.AzazelEffect>();
-        }
-        public override void OnRemoveCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
-        {
-            var effect = player.GetComponent<Kits.AzazelEffect>();
-            if (effect != null) Destroy(effect);
-        }
         protected override string GetTitle() => "Azazel's Soul";
         protected override string GetDescription() => "Your gun fires brimstone: a thick blood beam to the first wall that hits every foe it crosses.";
-        protected override CardInfoStat[] GetStats() => new[] { new CardInfoStat { positive = true, stat = "Beam Dmg", amount = "30" } };
-        protected override CardInfo.Rarity GetRarity() => CardInfo.Rarity.Rare;
+        protected override CardInfoStat[] GetStats() => new[] { Stat("Beam Dmg", "30") };
         protected override CardThemeColor.CardThemeColorType GetTheme() => CardThemeColor.CardThemeColorType.EvilPurple;
-        protected override GameObject GetCardArt() => null;
-        public override string GetModName() => MultiversePlugin.ModName;
     }
 }
 
@@ -58,29 +40,14 @@ namespace MultiverseCards.Kits
 {
     /// Azazel's Soul: every shot of the owner's gun is spent on a brimstone beam from the body along
     /// the aim.
-    public class AzazelEffect : MonoBehaviour
+    public class AzazelEffect : WeaponEffect
     {
         public float range = 20f, damage = 30f, halfWidth = 0.5f;
-        private Player player;
-        private CharacterData data;
-        private Gun gun;
 
-        private void Awake() { player = GetComponent<Player>(); data = GetComponent<CharacterData>(); }
-        private void OnEnable()
-        {
-            gun = data != null && data.weaponHandler != null ? data.weaponHandler.gun : null;
-            if (gun != null) gun.ShootPojectileAction += Shot;
-        }
-        private void OnDisable() { if (gun != null) gun.ShootPojectileAction -= Shot; gun = null; }
-
-        private void Shot(GameObject bullet)
+        protected override void Attack(GameObject bullet)
         {
             Destroy(bullet);
-            if (data.dead) return;
-            Vector2 aim = data.input != null ? (Vector2)data.input.aimDirection : Vector2.zero;
-            if (aim.sqrMagnitude < 0.01f) aim = data.aimDirection;
-            if (aim.sqrMagnitude < 0.01f) aim = Vector2.right;
-            aim = aim.normalized;
+            Vector2 aim = Aim();
             RPCA_Brimstone(player.playerID, transform.position.x, transform.position.y, aim.x, aim.y);
         }
 

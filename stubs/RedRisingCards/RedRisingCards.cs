@@ -8,6 +8,7 @@ using Photon.Pun;
 using RedRisingCards.Cards;
 using UnboundLib.Cards;
 using UnityEngine;
+using WeaponKit;
 
 namespace RedRisingCards
 {
@@ -29,30 +30,6 @@ namespace RedRisingCards
 
 namespace RedRisingCards.Cards
 {
-    /// A weapon card: it locks the gun to its default (the weapon replaces it) and puts its effect
-    /// on the player who picks it.
-    public abstract class WeaponCard<T> : CustomCard where T : Component
-    {
-        public override void SetupCard(CardInfo cardInfo, Gun gun, ApplyCardStats cardStats, CharacterStatModifiers statModifiers)
-        {
-            gun.lockGunToDefault = true;
-            cardInfo.allowMultiple = false;
-        }
-        public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
-        {
-            if (player.GetComponent<T>() == null) player.gameObject.AddComponent<T>();
-        }
-        public override void OnRemoveCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
-        {
-            T effect = player.GetComponent<T>();
-            if (effect != null) Destroy(effect);
-        }
-        protected override CardInfo.Rarity GetRarity() => CardInfo.Rarity.Rare;
-        protected override GameObject GetCardArt() => null;
-        public override string GetModName() => RedRisingPlugin.ModName;
-        protected static CardInfoStat Stat(string stat, string amount) => new CardInfoStat { positive = true, stat = stat, amount = amount };
-    }
-
     public class RazorCard : WeaponCard<Effects.RazorEffect>
     {
         protected override string GetTitle() => "Razor";
@@ -72,36 +49,6 @@ namespace RedRisingCards.Cards
 
 namespace RedRisingCards.Effects
 {
-    /// On the player: every shot of the owner's gun is the weapon's attack instead of a bullet.
-    public abstract class WeaponEffect : MonoBehaviour
-    {
-        protected Player player;
-        protected CharacterData data;
-        private Gun gun;
-
-        protected virtual void Awake() { player = GetComponent<Player>(); data = GetComponent<CharacterData>(); }
-        private void OnEnable()
-        {
-            gun = data != null && data.weaponHandler != null ? data.weaponHandler.gun : null;
-            if (gun != null) gun.ShootPojectileAction += Shot;
-        }
-        private void OnDisable() { if (gun != null) gun.ShootPojectileAction -= Shot; gun = null; }
-        private void Shot(GameObject bullet)
-        {
-            Destroy(bullet);
-            if (!data.dead) Attack();
-        }
-        protected abstract void Attack();
-
-        protected Vector2 Aim()
-        {
-            Vector2 a = data.input != null ? (Vector2)data.input.aimDirection : Vector2.zero;
-            if (a.sqrMagnitude < 0.01f) a = data.aimDirection;
-            return a.sqrMagnitude < 0.01f ? Vector2.right : a.normalized;
-        }
-        protected bool Enemy(Player p) => p != null && p != player && !p.data.dead && p.teamID != player.teamID;
-    }
-
     /// Razor: each attack swings (OwnerSwing); every third swing also throws a javelin.
     public class RazorEffect : WeaponEffect
     {
@@ -109,8 +56,9 @@ namespace RedRisingCards.Effects
         public int throwEvery = 3;
         private int swings;
 
-        protected override void Attack()
+        protected override void Attack(GameObject bullet)
         {
+            Destroy(bullet);
             Vector2 aim = Aim();
             OwnerSwing(aim);
             if (++swings % throwEvery != 0) return;
@@ -160,7 +108,11 @@ namespace RedRisingCards.Effects
 
         private void Update() { if (!data.dead) charge = Mathf.Clamp01(charge + Time.deltaTime / chargeTime); }
 
-        protected override void Attack() => OnFired();
+        protected override void Attack(GameObject bullet)
+        {
+            Destroy(bullet);
+            OnFired();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnFired()
