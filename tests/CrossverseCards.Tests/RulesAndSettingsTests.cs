@@ -81,18 +81,18 @@ namespace CrossverseCards.Tests
             Assert.Equal(dealt, hands.Any(h => h.Contains(card)));
         }
 
-        // Two rows of the MELEE slot never share a hand, unless the second (Lightsaber) is a combo
-        // piece: with Force Push held it opens Force Saber Sweep.
+        // Two rows of one slot, or two weapons, never share a hand, unless the second is a combo
+        // piece: with Force Push held, Lightsaber opens Force Saber Sweep.
         [Theory]
-        [InlineData("", false)]
-        [InlineData("Force Push", true)]
-        public void AHandShowsTwoRowsOfOneSlotOnlyForAComboPiece(string held, bool together)
+        [InlineData("", "Kung Fu Download", "Lightsaber", false)]
+        [InlineData("Force Push", "Kung Fu Download", "Lightsaber", true)]
+        [InlineData("", "Razor", "Pulse Fist", false)]
+        public void AHandShowsTwoCardsThatClashOnlyForAComboPiece(string held, string a, string b, bool together)
         {
             var (p0, _) = Game.Fresh();
             Game.Give(p0, held.Split(',', StringSplitOptions.RemoveEmptyEntries));
-            var pool = new[] { "Kung Fu Download", "Lightsaber", "Force Saber Sweep", "Big Bullet" };
-            var hands = DealFrom(p0, pool, 2, 80);
-            Assert.Equal(together, hands.Any(h => h.Contains("Kung Fu Download") && h.Contains("Lightsaber")));
+            var hands = DealFrom(p0, new[] { a, b, "Force Saber Sweep", "Big Bullet" }, 2, 80);
+            Assert.Equal(together, hands.Any(h => h.Contains(a) && h.Contains(b)));
             Assert.DoesNotContain(hands, h => h.Contains("Force Saber Sweep"));
         }
 
@@ -115,12 +115,16 @@ namespace CrossverseCards.Tests
         public void EveryHandShowsItsShareOfVanillaCards(int size, int vanilla)
         {
             var (p0, _) = Game.Fresh();
+            var counts = new List<int>();
             for (int h = 0; h < 20; h++)
             {
                 List<CardInfo> hand = Deal(p0, size);
                 Assert.Equal(size, hand.Count);
-                Assert.InRange(hand.Count(IsVanilla), vanilla, size - 1);
+                counts.Add(hand.Count(IsVanilla));
             }
+            // At least the share in every hand (a normal roll may add one), and most hands exactly it.
+            Assert.All(counts, n => Assert.InRange(n, vanilla, size - 1));
+            Assert.True(counts.Count(n => n == vanilla) > counts.Count / 2, string.Join(",", counts));
         }
 
         // ---------------------------------------------------------------- settings
