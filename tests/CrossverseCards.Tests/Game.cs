@@ -31,13 +31,17 @@ namespace CrossverseCards.Tests
             AudioSource.OnPlay = null;
         }
 
-        /// <summary>A fresh floor and two players (team 0 on the left, team 1 on the right).</summary>
-        internal static (Player, Player) Fresh(float gap = 8f)
+        /// <summary>A fresh floor and two players (team 0 on the left, team 1 on the right), with the
+        /// random rolls seeded so a test does not depend on the tests before it.</summary>
+        internal static (Player, Player) Fresh(float gap = 8f, int seed = 1)
         {
             Boot();
+            UnityEngine.Random.InitState(seed);
             foreach (Player p in PlayerManager.instance.players.ToArray()) if (p != null) UnityEngine.Object.DestroyImmediate(p.gameObject);
             PlayerManager.instance.players.Clear();
             foreach (GameObject g in UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.name == "TestFloor")) UnityEngine.Object.DestroyImmediate(g);
+            // Bullets of earlier tests (homing birds fly on) are gone with their battle.
+            foreach (MoveTransform m in UnityEngine.Object.FindObjectsOfType<MoveTransform>()) UnityEngine.Object.DestroyImmediate(m.gameObject);
             var floor = new GameObject("TestFloor");
             floor.transform.position = new Vector3(0f, -5f, 0f);
             floor.transform.localScale = new Vector3(80f, 2f, 1f);

@@ -96,7 +96,8 @@ namespace CrossverseCards.Tests
             Assert.DoesNotContain(hands, h => h.Contains("Force Saber Sweep"));
         }
 
-        // The upgrade slot deals, in every hand, the card the picker's own cards unlock.
+        // Every hand shows a card the picker's own cards unlock: the upgrade slot deals one unless
+        // the hand already drew one (a held Moon that stacks counts for a hex holder).
         [Theory]
         [InlineData("Repulsor Blast", "Arc Reactor")]
         [InlineData("Moon Water,The Moon", "Aspect of Selene")]
@@ -105,8 +106,14 @@ namespace CrossverseCards.Tests
         {
             var (p0, _) = Game.Fresh();
             Game.Give(p0, held.Split(','));
+            int shown = 0;
             for (int h = 0; h < 8; h++)
-                Assert.Contains(unlocked, Names(Deal(p0, 5)));
+            {
+                List<CardInfo> hand = Deal(p0, 5);
+                Assert.Contains(hand, c => UpgradeSlot.IsUpgradeFor(c.sourceCard ?? c, p0));
+                if (Names(hand).Contains(unlocked)) shown++;
+            }
+            Assert.True(shown >= 6, unlocked + " shown in " + shown + " of 8 hands");
         }
 
         [Theory]

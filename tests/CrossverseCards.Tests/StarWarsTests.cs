@@ -107,7 +107,7 @@ namespace CrossverseCards.Tests
             int softened = 0, ricochets = 0;
             for (int k = 0; k < 20; k++)
             {
-                var (a, b) = Game.Fresh(8f);
+                var (a, b) = Game.Fresh(8f, k);
                 Game.Give(a, "Beskar Armor");
                 Game.Frames(2);
                 Assert.Equal(110f, a.data.maxHealth, 1);
