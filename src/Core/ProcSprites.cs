@@ -13,7 +13,7 @@ namespace CrossverseCards.Core
     {
         private static Sprite arrow, wing, horn, pod, scorch, jet;
 
-        private static Sprite Make(Texture2D tex, Vector2 pivot, string name)
+        internal static Sprite Make(Texture2D tex, Vector2 pivot, string name)
         {
             // Clamp keeps the transparent edges from wrapping into the opposite side when sampled
             // bilinearly.

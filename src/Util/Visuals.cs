@@ -1,3 +1,4 @@
+using CrossverseCards.Core;
 using UnityEngine;
 
 namespace CrossverseCards.Util
@@ -52,7 +53,8 @@ namespace CrossverseCards.Util
                         t.SetPixel(x, y, new Color(1f, 1f, 1f, a));
                     }
                 }
-                return star = Finish(t, "XV_Star");
+                // The "XV_" prefix makes BodyVisibility treat it as an effect.
+                return star = ProcSprites.Make(t, new Vector2(0.5f, 0.5f), "XV_Star");
             }
         }
 
@@ -86,19 +88,7 @@ namespace CrossverseCards.Util
                     t.SetPixel(x, y, new Color(1f, 1f, 1f, alpha(r)));
                 }
             }
-            return Finish(t, name);
-        }
-
-        private static Sprite Finish(Texture2D t, string name)
-        {
-            t.wrapMode = TextureWrapMode.Clamp;
-            t.filterMode = FilterMode.Bilinear;
-            t.Apply();
-            // Pixels per unit equals the width, so the sprite is one world unit wide.
-            Sprite s = Sprite.Create(t, new Rect(0f, 0f, Size, Size), new Vector2(0.5f, 0.5f), Size);
-            // The "XV_" prefix makes BodyVisibility treat it as an effect.
-            s.name = name;
-            return s;
+            return ProcSprites.Make(t, new Vector2(0.5f, 0.5f), name);
         }
     }
 }
