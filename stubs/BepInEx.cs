@@ -70,11 +70,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data) => Sink(level, SourceName, data?.ToString());
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     }
 }
 
@@ -94,26 +91,7 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        { Description = description ?? ""; AcceptableValues = acceptableValues; }
-    }
-
-    public abstract class AcceptableValueBase
-    {
-        public abstract object Clamp(object value);
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-        public override object Clamp(object value)
-        {
-            var v = (T)value;
-            return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
-        }
+        public ConfigDescription(string description) { Description = description ?? ""; }
     }
 
     public abstract class ConfigEntryBase
@@ -144,8 +122,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, ConfigDescription description)
             : base(file, def, typeof(T), defaultValue, description) { value = defaultValue; }
 
@@ -154,10 +130,8 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                T v = Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-                if (Equals(this.value, v)) return;
-                this.value = v;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
+                if (Equals(this.value, value)) return;
+                this.value = value;
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
@@ -181,13 +155,9 @@ namespace BepInEx.Configuration
 
         public ICollection<ConfigDefinition> Keys => entries.Keys;
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
         public ConfigEntry<T> Bind<T>(ConfigDefinition def, T defaultValue, ConfigDescription configDescription = null)
         {
             if (entries.TryGetValue(def, out ConfigEntryBase old)) return (ConfigEntry<T>)old;

@@ -11,31 +11,22 @@ namespace Photon.Pun
         private static readonly Dictionary<int, PhotonView> views = new Dictionary<int, PhotonView>();
         public int ViewID { get; private set; }
         public bool IsMine => true;
-        public Realtime.Player Owner => PhotonNetwork.LocalPlayer;
 
         private void Awake() { ViewID = nextId++; views[ViewID] = this; }
         private void OnDestroy() => views.Remove(ViewID);
 
         public static PhotonView Find(int viewID) => views.TryGetValue(viewID, out PhotonView v) && v != null ? v : null;
-        public static PhotonView Get(Component c) => c.GetComponent<PhotonView>();
     }
 
     public static class PhotonNetwork
     {
         public static bool OfflineMode { get; set; } = true;
         public static bool InRoom => false;
-        public static bool IsConnected => false;
-        public static bool IsMasterClient => true;
-        public static Realtime.Player LocalPlayer { get; } = new Realtime.Player { ActorNumber = 1, IsLocal = true };
     }
 }
 
+// The mod imports Photon.Realtime but calls nothing in it.
 namespace Photon.Realtime
 {
-    public class Player
-    {
-        public int ActorNumber { get; set; }
-        public bool IsLocal { get; set; }
-        public string NickName { get; set; } = "";
-    }
+    internal static class RealtimeNamespace { }
 }

@@ -19,11 +19,10 @@ public class Player : MonoBehaviour
 
 public class PlayerSkin
 {
-    public Color color, backgroundColor, winText, particleEffect;
+    public Color color;
     internal static PlayerSkin For(int team)
     {
-        Color c = team == 0 ? new Color(1f, 0.45f, 0.1f) : new Color(0.2f, 0.5f, 1f);
-        return new PlayerSkin { color = c, backgroundColor = c * 0.5f, winText = c, particleEffect = c };
+        return new PlayerSkin { color = team == 0 ? new Color(1f, 0.45f, 0.1f) : new Color(0.2f, 0.5f, 1f) };
     }
 }
 
@@ -33,7 +32,6 @@ public class PlayerManager : MonoBehaviour
     public List<Player> players = new List<Player>();
     private void Awake() => instance = this;
     public Player[] GetPlayersInTeam(int teamID) => players.Where(p => p != null && p.teamID == teamID).ToArray();
-    public Player GetOtherPlayer(Player asker) => players.FirstOrDefault(p => p != null && p.teamID != asker.teamID);
     public Player GetPlayerWithID(int id) => players.FirstOrDefault(p => p != null && p.playerID == id);
 
     /// <summary>Makes a player as the game's spawner does: body, health, block, gun, movement and input.</summary>
@@ -101,9 +99,7 @@ public class CharacterData : MonoBehaviour
     public bool isPlaying;
     public bool isGrounded;
     public bool isWallGrab;
-    public Vector2 wallNormal;
     public bool isStunned;
-    public float stunTime;
     public float sinceGrounded;
     public float sinceJump;
     public float sinceWallGrab;
@@ -117,7 +113,6 @@ public class CharacterData : MonoBehaviour
         sinceJump += Time.deltaTime;
         sinceWallGrab = isWallGrab ? 0f : sinceWallGrab + Time.deltaTime;
         if (isGrounded && sinceJump > 0.1f) currentJumps = stats.numberOfJumps;
-        if (stunTime > 0f) { stunTime -= Time.deltaTime; isStunned = stunTime > 0f; }
         if (input != null && input.aimDirection != Vector3.zero) aimDirection = input.aimDirection;
     }
 }
@@ -147,8 +142,6 @@ public class CharacterStatModifiers : MonoBehaviour
     public float lifeSteal;
     public float slow;
     public int numberOfJumps;
-    public int respawns;
-    public float secondsToTakeDamageOver;
     public Action<Vector2, bool> WasDealtDamageAction;
     public Action<Vector2, bool> DealtDamageAction;
     private CharacterData data;
@@ -204,11 +197,7 @@ public class HealthHandler : MonoBehaviour
         bool healthRemoval = false, bool lethal = true, bool ignoreBlock = false)
     {
         if (damage == Vector2.zero || data.dead || isRespawning) return;
-        if (!ignoreBlock && data.block != null && data.block.IsBlocking())
-        {
-            data.block.blockedThisFrame = true;
-            return;
-        }
+        if (!ignoreBlock && data.block != null && data.block.IsBlocking()) return;
         float amount = damage.magnitude;
         data.health -= amount;
         OnDamaged?.Invoke(damagingPlayer, data.player, amount);
@@ -285,16 +274,11 @@ public class BlockTrigger : MonoBehaviour
 public class Block : MonoBehaviour
 {
     public Action<BlockTrigger.BlockTriggerType> BlockAction;
-    public Action<BlockTrigger.BlockTriggerType> FirstBlockActionThatDelaysOthers;
-    public Action<BlockTrigger.BlockTriggerType> SuperFirstBlockAction;
     public float cooldown = 4f;
     public float cdMultiplier = 1f;
-    public float cdAdd;
-    public int additionalBlocks;
     public float counter = 1000f;
     public float sinceBlock = 1000f;
     public float blockDuration = 0.3f;
-    internal bool blockedThisFrame;
     private CharacterData data;
 
     private void Awake() => data = GetComponent<CharacterData>();
@@ -303,11 +287,10 @@ public class Block : MonoBehaviour
     {
         counter += Time.deltaTime;
         sinceBlock += Time.deltaTime;
-        blockedThisFrame = false;
         if (data != null && data.input != null && data.input.shieldWasPressed && !data.dead && !data.input.stunnedInput) TryBlock();
     }
 
-    public float Cooldown() => (cooldown + cdAdd) * cdMultiplier;
+    public float Cooldown() => cooldown * cdMultiplier;
     public bool IsBlocking() => sinceBlock < blockDuration;
     public bool IsOnCD() => counter < Cooldown();
     public void ResetCD(bool soundPlay) => counter = Cooldown();
@@ -322,8 +305,6 @@ public class Block : MonoBehaviour
     {
         sinceBlock = 0f;
         if (!dontSetCD) counter = 0f;
-        SuperFirstBlockAction?.Invoke(triggerType);
-        FirstBlockActionThatDelaysOthers?.Invoke(triggerType);
         BlockAction?.Invoke(triggerType);
     }
 }
@@ -364,13 +345,7 @@ public class WeaponHandler : MonoBehaviour
     public Gun gun;
 }
 
-public class GunAmmo : MonoBehaviour
-{
-    public int maxAmmo = 3;
-    public float reloadTime = 1.5f;
-    public float reloadTimeMultiplier = 1f;
-    public int ammo;
-}
+public class GunAmmo : MonoBehaviour { }
 
 public class Gun : MonoBehaviour
 {
@@ -386,12 +361,10 @@ public class Gun : MonoBehaviour
     public float gravity = 1f;
     public float knockback = 1f;
     public float slow;
-    public float spread;
     public int reflects;
     public int numberOfProjectiles = 1;
     public float damageAfterDistanceMultiplier = 1f;
     public float size;
-    public Color projectileColor = Color.black;
     public Action<GameObject> ShootPojectileAction;
     public float sinceAttack = 1000f;
     /// <summary>Base damage of one bullet, as the game's default bullet carries.</summary>
@@ -420,7 +393,6 @@ public class Gun : MonoBehaviour
             bullet.transform.position = shootPosition != null ? shootPosition.position : player.transform.position + aim;
             bullet.transform.rotation = Quaternion.FromToRotation(Vector3.right, aim);
             bullet.AddComponent<PhotonView>();
-            bullet.AddComponent<SpawnedAttack>().spawner = player;
             bullet.AddComponent<ProjectileHit>();
             bullet.AddComponent<MoveTransform>();
             BulletInit(bullet, Mathf.Max(1, numberOfProjectiles), damageM, UnityEngine.Random.value, useAmmo);
@@ -448,22 +420,13 @@ public class Gun : MonoBehaviour
         move.velocity = obj.transform.right * 55f * projectileSpeed;
         move.gravity = 10f * gravity;
         move.simulationSpeed = projectielSimulatonSpeed;
-        move.spread = spread;
     }
-}
-
-public class SpawnedAttack : MonoBehaviour
-{
-    public Player spawner;
-    public bool IsMine() => spawner != null && spawner.data.view.IsMine;
 }
 
 public class MoveTransform : MonoBehaviour
 {
     public Vector3 velocity;
     public float gravity = 10f;
-    public float drag;
-    public float spread;
     public float distanceTravelled;
     internal float simulationSpeed = 1f;
     private ProjectileHit hit;
@@ -474,7 +437,6 @@ public class MoveTransform : MonoBehaviour
     {
         float dt = Time.deltaTime * simulationSpeed;
         velocity += Vector3.down * gravity * dt;
-        velocity -= velocity * Mathf.Clamp01(drag * dt);
         Vector3 from = transform.position;
         Vector3 step = velocity * dt;
         if (hit != null && hit.Sweep(from, step)) return;
@@ -491,10 +453,9 @@ public class HitInfo
     public Vector2 normal;
     public Collider2D collider;
     public Transform transform;
-    public Rigidbody2D rigidbody;
 
     public static HitInfo GetHitInfo(RaycastHit2D h)
-        => new HitInfo { point = h.point, normal = h.normal, collider = h.collider, transform = h.transform, rigidbody = h.rigidbody };
+        => new HitInfo { point = h.point, normal = h.normal, collider = h.collider, transform = h.transform };
 }
 
 public class ProjectileHit : MonoBehaviour
@@ -618,7 +579,7 @@ public class PlayerVelocity : MonoBehaviour
             float into = Vector2.Dot(velocity, n);
             if (into < 0f) velocity -= n * into;
             if (n.y > 0.6f) data.isGrounded = true;
-            else if (Mathf.Abs(n.x) > 0.6f) { data.isWallGrab = true; data.wallNormal = n; }
+            else if (Mathf.Abs(n.x) > 0.6f) data.isWallGrab = true;
         }
         transform.position = pos;
     }
@@ -627,7 +588,6 @@ public class PlayerVelocity : MonoBehaviour
 public class Gravity : MonoBehaviour
 {
     public float gravityForce = 40f;
-    public float exponent = 1f;
     private CharacterData data;
 
     private void Awake() => data = GetComponent<CharacterData>();
@@ -718,8 +678,6 @@ public class CardInfoStat
 public class CardThemeColor
 {
     public enum CardThemeColorType { FireRed, DefensiveWhite, DestructiveRed, FirepowerYellow, DefensiveBlue, TechWhite, EvilPurple, PoisonGreen, NatureBrown, ColdBlue, MagicPink }
-    public CardThemeColorType themeType;
-    public Color targetColor, bgColor;
 }
 
 public class CardInfo : MonoBehaviour
@@ -764,7 +722,6 @@ public class ApplyCardStats : MonoBehaviour
             live.knockback *= g.knockback;
             live.damageAfterDistanceMultiplier *= g.damageAfterDistanceMultiplier;
             live.slow += g.slow;
-            live.spread += g.spread;
             live.reflects += g.reflects;
             live.numberOfProjectiles += g.numberOfProjectiles - 1;
             live.size += g.size;
@@ -780,8 +737,6 @@ public class ApplyCardStats : MonoBehaviour
             ls.lifeSteal += s.lifeSteal;
             ls.slow += s.slow;
             ls.numberOfJumps += s.numberOfJumps;
-            ls.respawns += s.respawns;
-            ls.secondsToTakeDamageOver += s.secondsToTakeDamageOver;
             if (s.health != 1f)
             {
                 data.maxHealth *= s.health;
@@ -793,8 +748,6 @@ public class ApplyCardStats : MonoBehaviour
         if (b != null)
         {
             lb.cdMultiplier *= b.cdMultiplier;
-            lb.cdAdd += b.cdAdd;
-            lb.additionalBlocks += b.additionalBlocks;
         }
         CardInfo source = card.sourceCard != null ? card.sourceCard : card;
         data.currentCards.Add(source);
@@ -874,13 +827,6 @@ public class CardChoice : MonoBehaviour
         string n = card.GetComponent<CardInfo>().cardName;
         return !spawnedCards.Any(s => s != null && s.GetComponent<CardInfo>().cardName == n);
     }
-
-    /// <summary>The picker takes a spawned card.</summary>
-    public void Pick(GameObject pickedCard)
-    {
-        Player p = PlayerManager.instance.GetPlayerWithID(pickrID);
-        if (p != null) pickedCard.GetComponent<ApplyCardStats>().ApplyStats(p);
-    }
 }
 
 /// <summary>A few plain base-game cards, each a card object with its template stats.</summary>
@@ -917,15 +863,14 @@ internal static class BaseCards
 // ---------------------------------------------------------------- the rest of the scene
 public class TimeHandler : MonoBehaviour
 {
-    public static TimeHandler instance;
     public static float timeScale = 1f;
     public static float deltaTime => Time.deltaTime;
 }
 
 public class GamefeelManager : MonoBehaviour
 {
-    public static Vector2 LastFeel;
-    public static void GameFeel(Vector2 force) => LastFeel = force;
+    /// <summary>Screen shake; nothing is drawn here.</summary>
+    public static void GameFeel(Vector2 force) { }
 }
 
 public class MainCam : MonoBehaviour

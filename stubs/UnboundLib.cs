@@ -10,13 +10,10 @@ using UnityEngine;
 
 namespace UnboundLib
 {
-    /// <summary>Offline: no other clients, so RPC_Others reaches nobody; RPC runs the method here.</summary>
+    /// <summary>Offline: no other clients, so RPC_Others reaches nobody.</summary>
     public static class NetworkingManager
     {
-        public static int SentToOthers { get; private set; }
-        public static void RPC_Others(Type targetType, string methodName, params object[] data) => SentToOthers++;
-        public static void RPC(Type targetType, string methodName, params object[] data)
-            => targetType.GetMethod(methodName, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(null, data);
+        public static void RPC_Others(Type targetType, string methodName, params object[] data) { }
     }
 
     /// <summary>The UnboundLib plug-in's own object; its hooks are in GameModeManager.</summary>
@@ -124,16 +121,12 @@ namespace UnboundLib.GameModes
     {
         public const string HookBattleStart = "BattleStart";
         public const string HookPointEnd = "PointEnd";
-        public const string HookPointStart = "PointStart";
-        public const string HookRoundEnd = "RoundEnd";
-        public const string HookGameStart = "GameStart";
     }
 
     /// <summary>Hooks by name; the host triggers them around battles and points.</summary>
     public static class GameModeManager
     {
         private static readonly Dictionary<string, List<Func<IGameModeHandler, IEnumerator>>> hooks = new Dictionary<string, List<Func<IGameModeHandler, IEnumerator>>>();
-        public static IGameModeHandler CurrentHandler { get; set; }
 
         public static void AddHook(string key, Func<IGameModeHandler, IEnumerator> action)
         {
@@ -149,7 +142,7 @@ namespace UnboundLib.GameModes
             if (!hooks.TryGetValue(key, out var list)) return;
             foreach (var hook in list.ToArray())
             {
-                IEnumerator e = hook(CurrentHandler);
+                IEnumerator e = hook(null);
                 var stack = new Stack<IEnumerator>();
                 stack.Push(e);
                 while (stack.Count > 0)
@@ -166,8 +159,5 @@ namespace UnboundLib.GameModes
 namespace UnboundLib.Networking
 {
     [AttributeUsage(AttributeTargets.Method)]
-    public class UnboundRPC : Attribute
-    {
-        public string EventID;
-    }
+    public class UnboundRPC : Attribute { }
 }

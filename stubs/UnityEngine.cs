@@ -117,14 +117,6 @@ namespace UnityEngine
             }
             else o.m_Destroyed = true;
         }
-
-        /// <summary>Destroys every live object (a new scene).</summary>
-        public static void Clear()
-        {
-            foreach (GameObject go in Live.ToArray()) if (go.transform.parent == null) DestroyNow(go);
-            pendingDestroy.Clear();
-            routines.Clear();
-        }
     }
 
     // ---------------------------------------------------------------- objects and components
@@ -210,10 +202,7 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
@@ -284,7 +273,6 @@ namespace UnityEngine
             return default;
         }
 
-        public static GameObject Find(string name) => Engine.Live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -319,7 +307,6 @@ namespace UnityEngine
                 if (gameObject != null && gameObject.activeInHierarchy) Engine.Send(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => on && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -334,7 +321,6 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
         public void StopCoroutine(IEnumerator routine) => Engine.Stop(c => c.owner == this && c.Holds(routine));
-        public void StopAllCoroutines() => Engine.Stop(c => c.owner == this);
         public void Invoke(string method, float time) => StartCoroutine(Later(method, time));
         private IEnumerator Later(string method, float time)
         {
@@ -349,7 +335,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -397,8 +382,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT == null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -430,7 +413,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 forward => rotation * Vector3.forward;
@@ -445,9 +427,6 @@ namespace UnityEngine
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
-        public void SetAsFirstSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Insert(0, this); } }
-        public void SetAsLastSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Add(this); } }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
 
     // ---------------------------------------------------------------- time, random, logging
@@ -458,7 +437,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float fixedTime => time;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
@@ -478,14 +456,6 @@ namespace UnityEngine
                 return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r);
             }
         }
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                return v.sqrMagnitude < 1e-6f ? Vector3.up : v.normalized;
-            }
-        }
     }
 
     public static class Debug
@@ -494,7 +464,6 @@ namespace UnityEngine
         public static Action<string> Sink = Console.WriteLine;
         public static void Log(object message) => Sink("[Unity] " + message);
         public static void LogWarning(object message) => Sink("[Unity:Warning] " + message);
-        public static void LogError(object message) => Sink("[Unity:Error] " + message);
         public static void LogException(Exception e) => Sink("[Unity:Exception] " + e);
     }
 
@@ -509,18 +478,14 @@ namespace UnityEngine
 
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static float Acos(float f) => (float)Math.Acos(f);
         public static float Asin(float f) => (float)Math.Asin(f);
+        public static float Acos(float f) => (float)Math.Acos(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int f) => Math.Abs(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Exp(float p) => (float)Math.Exp(p);
-        public static float Log(float f) => (float)Math.Log(f);
-        public static float Log(float f, float b) => (float)Math.Log(f, b);
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Min(params float[] v) => v.Min();
         public static int Min(int a, int b) => a < b ? a : b;
@@ -529,7 +494,6 @@ namespace UnityEngine
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -539,12 +503,10 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
         public static float MoveTowards(float current, float target, float maxDelta)
             => Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
         public static float DeltaAngle(float current, float target)
         {
             float d = Repeat(target - current, 360f);
@@ -555,13 +517,7 @@ namespace UnityEngine
             float d = DeltaAngle(current, target);
             return -maxDelta < d && d < maxDelta ? target : MoveTowards(current, current + d, maxDelta);
         }
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
         public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-        public static float PerlinNoise(float x, float y)
-        {
-            float n = Sin(x * 12.9898f + y * 78.233f) * 43758.5453f;
-            return n - Floor(n);
-        }
     }
 
     public struct Vector2 : IEquatable<Vector2>
@@ -590,12 +546,8 @@ namespace UnityEngine
             float m = d.magnitude;
             return m <= maxDelta || m == 0f ? target : cur + d / m * maxDelta;
         }
-        public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector2 Reflect(Vector2 dir, Vector2 normal) => dir - 2f * Dot(dir, normal) * normal;
-        public static Vector2 Perpendicular(Vector2 v) => new Vector2(-v.y, v.x);
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
         public static float Angle(Vector2 a, Vector2 b)
         {
             float d = Mathf.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -651,7 +603,6 @@ namespace UnityEngine
             float m = d.magnitude;
             return m <= maxDelta || m == 0f ? target : cur + d / m * maxDelta;
         }
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static float Angle(Vector3 a, Vector3 b)
         {
             float d = Mathf.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -706,32 +657,10 @@ namespace UnityEngine
             if (axis.sqrMagnitude < 1e-12f) axis = angle > 90f ? Vector3.forward : Vector3.up;
             return AngleAxis(angle, axis);
         }
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up) => FromToRotation(Vector3.forward, forward);
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-            if (dot < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
-            if (dot > 0.9995f) return Norm(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-            float th = Mathf.Acos(dot), s = Mathf.Sin(th);
-            float wa = Mathf.Sin((1f - t) * th) / s, wb = Mathf.Sin(t * th) / s;
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Slerp(a, b, t);
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-        {
-            float angle = Angle(from, to);
-            return angle == 0f ? to : Slerp(from, to, Mathf.Min(1f, maxDegrees / angle));
-        }
         public static float Angle(Quaternion a, Quaternion b)
         {
             float dot = Mathf.Min(Mathf.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
             return dot > 0.999999f ? 0f : Mathf.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
-        private static Quaternion Norm(Quaternion q)
-        {
-            float m = Mathf.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-            return m < 1e-9f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
         public Vector3 eulerAngles
         {
@@ -770,39 +699,8 @@ namespace UnityEngine
         public static Color red => new Color(1f, 0f, 0f, 1f);
         public static Color green => new Color(0f, 1f, 0f, 1f);
         public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
         public static Color LerpUnclamped(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            h = Mathf.Repeat(h, 1f) * 6f;
-            int i = Mathf.FloorToInt(h) % 6;
-            float f = h - Mathf.Floor(h), p = v * (1f - s), q = v * (1f - s * f), t = v * (1f - s * (1f - f));
-            switch (i)
-            {
-                case 0: return new Color(v, t, p);
-                case 1: return new Color(q, v, p);
-                case 2: return new Color(p, v, t);
-                case 3: return new Color(p, q, v);
-                case 4: return new Color(t, p, v);
-                default: return new Color(v, p, q);
-            }
-        }
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = Mathf.Max(c.r, Mathf.Max(c.g, c.b)), min = Mathf.Min(c.r, Mathf.Min(c.g, c.b)), d = max - min;
-            v = max;
-            s = max <= 0f ? 0f : d / max;
-            if (d <= 0f) h = 0f;
-            else if (max == c.r) h = Mathf.Repeat((c.g - c.b) / d, 6f) / 6f;
-            else if (max == c.g) h = ((c.b - c.r) / d + 2f) / 6f;
-            else h = ((c.r - c.g) / d + 4f) / 6f;
-        }
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color operator *(float d, Color c) => c * d;
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
@@ -841,7 +739,6 @@ namespace UnityEngine
         public Vector2 max => new Vector2(x + width, y + height);
         public Vector2 size => new Vector2(width, height);
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -879,15 +776,11 @@ namespace UnityEngine
             this.height = height;
             pixels = new Color[width * height];
         }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
     }
 
     /// <summary>Image bytes to a texture; this engine reads no image format, so a byte blob fails.</summary>
@@ -922,36 +815,21 @@ namespace UnityEngine
         }
     }
 
-    public class Material : Object
-    {
-        public Color color { get; set; } = Color.white;
-    }
-
     public class Renderer : Component
     {
         private bool on = true;
         public bool enabled { get => on; set => on = value; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public Material material { get; set; } = new Material();
-        public Material sharedMaterial { get => material; set => material = value; }
-        public bool isVisible => on && gameObject.activeInHierarchy;
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
     }
 
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
 
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
-        public SpriteMaskInteraction maskInteraction { get; set; }
     }
 
     /// <summary>A mask sprite; kept, not drawn.</summary>
@@ -971,15 +849,6 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 20f;
         public float aspect { get; set; } = 16f / 9f;
         public bool orthographic { get; set; } = true;
-        public static Camera main => FindObjectOfType<Camera>();
-        public Vector3 ScreenToWorldPoint(Vector3 p) => p;
-        public Vector3 WorldToScreenPoint(Vector3 p) => p;
-    }
-
-    public static class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
     }
 
     // ---------------------------------------------------------------- sound
@@ -997,21 +866,13 @@ namespace UnityEngine
     {
         public static Action<AudioSource, AudioClip, float> OnPlay;
         public readonly List<(AudioClip clip, float volume, float pitch, float time)> Played = new List<(AudioClip, float, float, float)>();
-        public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() { isPlaying = true; Record(clip, volume); }
-        public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
-        public void PlayOneShot(AudioClip c, float volumeScale) => Record(c, volume * volumeScale);
-        private void Record(AudioClip c, float v)
+        public void PlayOneShot(AudioClip c, float volumeScale)
         {
-            Played.Add((c, v, pitch, Time.time));
-            OnPlay?.Invoke(this, c, v);
+            Played.Add((c, volume * volumeScale, pitch, Time.time));
+            OnPlay?.Invoke(this, c, volume * volumeScale);
         }
     }
 
@@ -1024,7 +885,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, int> layers = new Dictionary<string, int>
         { { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 }, { "Player", 8 }, { "Projectile", 9 }, { "IgnorePlayer", 10 }, { "IgnoreMap", 11 }, { "BackgroundObject", 12 } };
         public static int NameToLayer(string name) => layers.TryGetValue(name, out int l) ? l : -1;
-        public static string LayerToName(int layer) => layers.FirstOrDefault(k => k.Value == layer).Key ?? "";
         public static int GetMask(params string[] names)
         {
             int m = 0;
@@ -1033,29 +893,10 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>A body; the map's moving pieces carry one so carving leaves them whole.</summary>
     public class Rigidbody2D : Component
     {
-        public Vector2 velocity { get; set; }
-        public float angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float gravityScale { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool simulated { get; set; } = true;
-        public Vector2 position { get => transform.position; set => transform.position = value; }
-        public float rotation { get => transform.eulerAngles.z; set => transform.rotation = Quaternion.Euler(0f, 0f, value); }
-        public void AddForce(Vector2 force) => velocity += force / Mathf.Max(mass, 1e-4f) * Time.fixedDeltaTime;
-        public void AddForce(Vector2 force, ForceMode2D mode) => velocity += mode == ForceMode2D.Impulse ? force / Mathf.Max(mass, 1e-4f) : force / Mathf.Max(mass, 1e-4f) * Time.fixedDeltaTime;
-        public void MovePosition(Vector2 p) => transform.position = p;
-        public void MoveRotation(float angle) => rotation = angle;
-
-        // Kinematic step, run by Physics2D for every live body.
-        internal void Step(float dt)
-        {
-            if (!simulated || isKinematic || !gameObject.activeInHierarchy) return;
-            velocity += new Vector2(0f, Physics2D.gravity.y * gravityScale * dt);
-            transform.position += (Vector3)(velocity * dt);
-            transform.Rotate(0f, 0f, angularVelocity * dt);
-        }
     }
     public enum ForceMode2D { Force, Impulse }
 
@@ -1065,8 +906,6 @@ namespace UnityEngine
         public Vector2 offset { get; set; }
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
         internal Vector2 Center => transform.TransformPoint(offset);
-        /// <summary>True when the world point lies inside the shape.</summary>
-        public abstract bool OverlapPoint(Vector2 p);
         /// <summary>Distance from p to the shape's surface (0 inside) and the closest point.</summary>
         internal abstract float Distance(Vector2 p, out Vector2 closest);
         /// <summary>Where the ray first enters the shape, or -1.</summary>
@@ -1081,7 +920,6 @@ namespace UnityEngine
         public Vector2 size { get; set; } = Vector2.one;
         private Vector2 Half => Vector2.Scale(size, transform.lossyScale) * 0.5f;
         private Vector2 ToLocal(Vector2 p) => Quaternion.Inverse(transform.rotation) * (Vector3)(p - Center);
-        public override bool OverlapPoint(Vector2 p) { Vector2 l = ToLocal(p), h = Half; return Mathf.Abs(l.x) <= Mathf.Abs(h.x) && Mathf.Abs(l.y) <= Mathf.Abs(h.y); }
         internal override float Distance(Vector2 p, out Vector2 closest)
         {
             Vector2 l = ToLocal(p), h = new Vector2(Mathf.Abs(Half.x), Mathf.Abs(Half.y));
@@ -1118,7 +956,6 @@ namespace UnityEngine
     {
         public float radius { get; set; } = 0.5f;
         private float R => radius * Mathf.Max(Mathf.Abs(transform.lossyScale.x), Mathf.Abs(transform.lossyScale.y));
-        public override bool OverlapPoint(Vector2 p) => (p - Center).magnitude <= R;
         internal override float Distance(Vector2 p, out Vector2 closest)
         {
             Vector2 d = p - Center;
@@ -1147,9 +984,7 @@ namespace UnityEngine
         public Vector2 point { get; internal set; }
         public Vector2 normal { get; internal set; }
         public float distance { get; internal set; }
-        public float fraction { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
         public static implicit operator bool(RaycastHit2D h) => h.collider != null;
     }
 
@@ -1158,7 +993,6 @@ namespace UnityEngine
     {
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = ~0;
 
         private static IEnumerable<Collider2D> Colliders(int mask)
             => Object.FindObjectsOfType<Collider2D>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0);
@@ -1171,7 +1005,7 @@ namespace UnityEngine
             {
                 float t = c.Ray(origin, dir, distance, out Vector2 n);
                 if (t < 0f || t > distance) continue;
-                hits.Add(new RaycastHit2D { collider = c, point = origin + dir * t, normal = n, distance = t, fraction = float.IsInfinity(distance) ? 0f : t / distance });
+                hits.Add(new RaycastHit2D { collider = c, point = origin + dir * t, normal = n, distance = t });
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }
@@ -1179,17 +1013,11 @@ namespace UnityEngine
             => RaycastAll(origin, direction, distance, layerMask).FirstOrDefault();
         public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
             => Fill(RaycastAll(origin, direction, distance, layerMask), results);
-        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers)
-            => Raycast(start, end - start, (end - start).magnitude, layerMask);
 
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers)
             => Colliders(layerMask).Where(c => c.Distance(point, out _) <= radius).ToArray();
-        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers)
-            => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
         public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers)
             => Fill(OverlapCircleAll(point, radius, layerMask), results);
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers)
-            => Colliders(layerMask).FirstOrDefault(c => c.OverlapPoint(point));
 
         private static int Fill<T>(T[] found, T[] results)
         {
@@ -1200,54 +1028,18 @@ namespace UnityEngine
     }
 }
 
+// The mod imports these namespaces but calls nothing in them.
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-    public enum LoadSceneMode { Single, Additive }
-    public static class SceneManager
-    {
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        /// <summary>Loads a scene: every live object goes, then sceneLoaded fires.</summary>
-        public static void LoadScene(string name)
-        {
-            Engine.Clear();
-            sceneLoaded?.Invoke(new Scene { name = name }, LoadSceneMode.Single);
-        }
-        public static Scene GetActiveScene() => new Scene { name = "Main" };
-    }
+    internal static class SceneManagementNamespace { }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour
-    {
-        public Color color { get; set; } = Color.white;
-    }
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
-    }
-    public class Text : Graphic
-    {
-        public string text { get; set; } = "";
-    }
+    internal static class UINamespace { }
 }
 
 namespace TMPro
 {
-    using UnityEngine;
-    public enum TextAlignmentOptions { Center = 514, Left = 513, Right = 516 }
-    public class TMP_Text : Behaviour
-    {
-        public string text { get; set; } = "";
-        public Color color { get; set; } = Color.white;
-        public float fontSize { get; set; } = 36f;
-        public TextAlignmentOptions alignment { get; set; }
-    }
-    public class TextMeshPro : TMP_Text { }
-    public class TextMeshProUGUI : TMP_Text { }
+    internal static class TMProNamespace { }
 }
