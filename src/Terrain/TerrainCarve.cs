@@ -51,8 +51,9 @@ namespace CrossverseCards.Terrain
                     : (Vector2)c.bounds.size;
                 size = new Vector2(Mathf.Abs(size.x), Mathf.Abs(size.y));
                 if (filter == CarveFilter.ThinOnly && Mathf.Min(size.x, size.y) >= thinMax) continue;
-                // Moving boxes are not split, since their pieces would lose the body.
-                bool cut = box != null && c.attachedRigidbody == null
+                // Moving boxes (a body, or a map kit piece's mover) are not split, since their
+                // pieces would lose what moves them.
+                bool cut = box != null && c.attachedRigidbody == null && c.GetComponentInParent<Maps.MapKitMover>() == null
                     ? Split(box, size, inside)
                     : inside(c.bounds.center);
                 if (!cut) continue;

@@ -1,7 +1,10 @@
 // Stand-in for the JJKCards mod (another ROUNDS card mod), written from Crossverse Cards' callers
 // only: its BepInEx plug-in and two gun-replacing weapon cards, "Black Bird" and "Energy Discharge",
 // whose effect components carry the methods WEAPON FUSION patches by name
-// (JJKCards.Kits.BlackBirdEffect.MakeBird, DischargeEffect.RPCA_Beam).
+// (JJKCards.Kits.BlackBirdEffect.MakeBird, DischargeEffect.RPCA_Beam); and the card "Infinity", the
+// partner of CROSSOVER's Limitless Spoon, whose effect slows the enemy bullets that come near its holder.
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using JJKCards.Cards;
@@ -22,7 +25,8 @@ namespace JJKCards
         {
             CustomCard.BuildCard<BlackBirdCard>();
             CustomCard.BuildCard<EnergyDischargeCard>();
-            Logger.LogInfo("built Black Bird, Energy Discharge");
+            CustomCard.BuildCard<InfinityCard>();
+            Logger.LogInfo("built Black Bird, Energy Discharge, Infinity");
         }
     }
 }
@@ -42,6 +46,14 @@ namespace JJKCards.Cards
         protected override string GetTitle() => "Energy Discharge";
         protected override string GetDescription() => "Your gun fires an instant beam to the first wall, hitting the first foe on it.";
         protected override CardInfoStat[] GetStats() => new[] { Stat("Beam Dmg", "35"), Stat("Range", "25") };
+        protected override CardThemeColor.CardThemeColorType GetTheme() => CardThemeColor.CardThemeColorType.TechWhite;
+    }
+
+    public class InfinityCard : EffectCard<Kits.InfinityEffect>
+    {
+        protected override string GetTitle() => "Infinity";
+        protected override string GetDescription() => "Enemy bullets slow down as they come near you: the nearer, the slower.";
+        protected override CardInfoStat[] GetStats() => new[] { Stat("Slowing field", "6") };
         protected override CardThemeColor.CardThemeColorType GetTheme() => CardThemeColor.CardThemeColorType.TechWhite;
     }
 }
@@ -120,6 +132,32 @@ namespace JJKCards.Kits
                 p.data.healthHandler.CallTakeDamage(line.normalized * damage * power, h.point, gameObject, shooter);
                 break;
             }
+        }
+    }
+
+    /// Infinity: an enemy bullet within radius of the holder is held to the speed it came in at,
+    /// times its share of the radius, so it slows the nearer it gets.
+    public class InfinityEffect : MonoBehaviour
+    {
+        public float radius = 6f;
+        private Player player;
+        private readonly Dictionary<MoveTransform, float> entrySpeed = new Dictionary<MoveTransform, float>();
+
+        private void Awake() => player = GetComponent<Player>();
+
+        private void Update()
+        {
+            foreach (MoveTransform move in FindObjectsOfType<MoveTransform>())
+            {
+                Player owner = move.GetComponent<ProjectileHit>()?.ownPlayer;
+                if (owner != null && owner.teamID == player.teamID) continue;
+                float dist = Vector2.Distance(move.transform.position, transform.position);
+                if (dist > radius) { entrySpeed.Remove(move); continue; }
+                if (!entrySpeed.TryGetValue(move, out float speed)) entrySpeed[move] = speed = move.velocity.magnitude;
+                float cap = speed * dist / radius;
+                if (move.velocity.magnitude > cap) move.velocity = move.velocity.normalized * cap;
+            }
+            foreach (MoveTransform gone in entrySpeed.Keys.Where(m => m == null).ToList()) entrySpeed.Remove(gone);
         }
     }
 }

@@ -1,20 +1,14 @@
 // Shared by the three weapon-mod stand-ins (RedRisingCards, JJKCards, MultiverseCards), compiled into
-// each: a gun-replacing weapon card that puts its effect on the picker, and the effect base that turns
-// every shot of the owner's gun into the weapon's attack.
+// each: a card that puts its effect on the picker, the gun-replacing weapon card built on it, and the
+// effect base that turns every shot of the owner's gun into the weapon's attack.
 using UnboundLib.Cards;
 using UnityEngine;
 
 namespace WeaponKit
 {
-    /// A weapon card: it locks the gun to its default (the weapon replaces it) and puts its effect
-    /// on the player who picks it.
-    public abstract class WeaponCard<T> : CustomCard where T : Component
+    /// A card that puts its effect on the player who picks it, and takes it off when the card goes.
+    public abstract class EffectCard<T> : CustomCard where T : Component
     {
-        public override void SetupCard(CardInfo cardInfo, Gun gun, ApplyCardStats cardStats, CharacterStatModifiers statModifiers)
-        {
-            gun.lockGunToDefault = true;
-            cardInfo.allowMultiple = false;
-        }
         public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats)
         {
             if (player.GetComponent<T>() == null) player.gameObject.AddComponent<T>();
@@ -28,6 +22,17 @@ namespace WeaponKit
         protected override GameObject GetCardArt() => null;
         public override string GetModName() => GetType().Assembly.GetName().Name;
         protected static CardInfoStat Stat(string stat, string amount) => new CardInfoStat { positive = true, stat = stat, amount = amount };
+    }
+
+    /// A weapon card: it locks the gun to its default (the weapon replaces it) and puts its effect
+    /// on the player who picks it.
+    public abstract class WeaponCard<T> : EffectCard<T> where T : Component
+    {
+        public override void SetupCard(CardInfo cardInfo, Gun gun, ApplyCardStats cardStats, CharacterStatModifiers statModifiers)
+        {
+            gun.lockGunToDefault = true;
+            cardInfo.allowMultiple = false;
+        }
     }
 
     /// On the player: every shot of the owner's gun goes through the weapon.

@@ -35,16 +35,20 @@ namespace CrossverseCards.Tests
         [InlineData(CarveFilter.All, 3f, true)]
         [InlineData(CarveFilter.ThinOnly, 0.4f, true)]
         [InlineData(CarveFilter.ThinOnly, 3f, false)]
-        public void CarvingOpensTerrainAndThinOnlySparesThickGround(CarveFilter filter, float thickness, bool opens)
+        // A piece the map kit moves is not split: cut off its centre it stays whole, over its centre it goes whole.
+        [InlineData(CarveFilter.All, 0.4f, false, true, 103f)]
+        [InlineData(CarveFilter.All, 0.4f, true, true, 100f)]
+        public void CarvingOpensTerrainAndThinOnlySparesThickGround(CarveFilter filter, float thickness, bool opens, bool moving = false, float at = 100f)
         {
             Game.Boot();
             var slab = new GameObject("Slab");
             slab.transform.position = new Vector3(100f, 0f, 0f);
             slab.transform.localScale = new Vector3(8f, thickness, 1f);
             slab.AddComponent<BoxCollider2D>();
-            Vector2 above = new Vector2(100f, 4f);
+            if (moving) slab.AddComponent<CrossverseCards.Maps.MapKitMover>();
+            Vector2 above = new Vector2(at, 4f);
             Assert.NotNull(Physics2D.Raycast(above, Vector2.down, 8f, LayerMask.GetMask("Default")).collider);
-            int carved = TerrainCarve.CarveCircle(new Vector2(100f, 0f), 2f, filter, 1.3f);
+            int carved = TerrainCarve.CarveCircle(new Vector2(at, 0f), 2f, filter, 1.3f);
             bool hole = Physics2D.Raycast(above, Vector2.down, 8f, LayerMask.GetMask("Default")).collider == null;
             Assert.Equal(opens, hole);
             Assert.Equal(opens, carved > 0);
