@@ -101,6 +101,27 @@ namespace CrossverseCards.Tests
         }
 
         [Fact]
+        public void OrbitalExcaliburSweepHitsAFoeAtItsFarEnd()
+        {
+            var (a, b) = Game.Fresh(8f);
+            // Standing just inside the blade's reach at the sweep's end (x1 = 7.5), past the band
+            // of the last frame before the column arrives there.
+            Player c = PlayerManager.instance.CreatePlayer(1, new Vector2(8.7f, -3.5f));
+            Give(a, "Orbital Excalibur", "Excalibur", "Orbital Strike");
+            Game.Frames(2);
+            float sweep = CxCfg.OeSweepSeconds.Value;
+            try
+            {
+                CxCfg.OeSweepSeconds.Value = 0.06f;
+                CxNet.Hit(a, b, Vector2.right, 1f, Vector2.zero);
+                Game.Frames(90);
+            }
+            finally { CxCfg.OeSweepSeconds.Value = sweep; }
+            Assert.True(b.data.health <= b.data.maxHealth - 60f);
+            Assert.True(c.data.health <= c.data.maxHealth - 60f);
+        }
+
+        [Fact]
         public void ChainsawDrillDashAfterBlockLeavesATrailThatShreds()
         {
             var (a, b) = Game.Fresh(6f);

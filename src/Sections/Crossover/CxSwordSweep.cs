@@ -98,9 +98,9 @@ namespace CrossverseCards.Sections.Crossover
             flare.transform.localScale = new Vector3(fs, fs, 1f);
             flare.color = CxColors.A(CxColors.PaleGold, 0.9f * fade);
 
-            // Hits and erasing stop once the column reaches x1, so the fade never touches
-            // anything.
-            if (t < 1f)
+            // Hits and erasing stop after the frame in which the column reaches x1, so the fade
+            // never touches anything.
+            if (t < 1f || age - Time.deltaTime < warn + sweep)
             {
                 // The covered band spans from last frame's x to this frame's, widened by half the
                 // beam each way, so a fast sweep or a long frame skips no gap between frames.
