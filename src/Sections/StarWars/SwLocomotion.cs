@@ -61,7 +61,7 @@ namespace CrossverseCards.Sections.StarWars
             // effect.
             if (Util.Players.IsLocal(target.data))
             {
-                if (target.data.playerVel != null) LocalHeld[target.data.playerVel] = until;
+                if (target.data.playerVel != null) LocalHeld[target.data.playerVel] = LocalHeld.TryGetValue(target.data.playerVel, out prev) ? Mathf.Max(prev, until) : until;
 
                 (target.GetComponent<SwHeldLock>() ?? target.gameObject.AddComponent<SwHeldLock>()).Hold(until);
 
