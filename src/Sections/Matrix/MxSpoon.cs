@@ -1,141 +1,115 @@
+using System.Collections.Generic;
 using UnityEngine;
-using HarmonyLib;
-using UnboundLib.Networking;
 using CrossverseCards.Core;
 using CrossverseCards.Util;
 
 namespace CrossverseCards.Sections.Matrix
 {
-    // There Is No Spoon bends its holder's bullets toward foes ahead of them for a short
-    // time after firing; extra copies bend harder.
-
-    // Turns a bullet toward the nearest living foe inside its forward cone.
-    public class MxSpoonBullet : MonoBehaviour
+    /// <summary>
+    /// Agent Smith's bullet bending. While the player is alive, every enemy bullet that heads toward them within
+    /// the bend radius is steered aside, more weakly toward the edge of the field. More copies extend the radius
+    /// and increase the bend strength. The field is passive and always on.
+    /// </summary>
+    public class MxSpoon : Technique
     {
-        private MoveTransform move;
-        private Player owner;
-        private Player target;
-        private float retarget;
-        private float age;
-        private float turn;
-
-        internal void Init(Player shooter)
-        {
-            owner = shooter;
-            move = GetComponent<MoveTransform>();
-            int copies = MxStack.Copies(shooter, "There Is No Spoon", MxConfig.SpoonMax.Value);
-            // Each copy past the first adds SpoonStackBend times the base rate. For example, 90
-            // °/s with a stack of 0.5 and 3 copies gives 180 °/s.
-            turn = Mathf.Max(0f, MxConfig.SpoonBulletBend.Value) *
-                   (1f + Mathf.Max(0f, MxConfig.SpoonStackBend.Value) * (copies - 1));
-            // The component disables itself when it has nothing to steer or a zero bend rate.
-            enabled = move != null && owner != null && turn > 0f;
-        }
+        private float lastSound, nextRipple;
+        private readonly HashSet<int> touched = new HashSet<int>();
+        private SpriteRenderer field;
 
         private void Update()
         {
-            float dt = TimeHandler.deltaTime;
-            if (dt <= 0f || move == null || owner == null)
-                return;
-            age += dt;
-            // Bending stops for good after the configured time, which is at least 0.1 s.
-            if (age > Mathf.Max(0.1f, MxConfig.SpoonBulletSeconds.Value))
+            if (data == null || !Alive) { if (field != null) field.enabled = false; return; }
+            int n = MxStack.Copies(player, "There Is No Spoon", MxConfig.SpoonMax.Value);
+            // Radius grows by SpoonStackRadius per extra copy, is at least 0.5, then the player's
+            // own radius is added so the field starts at the body's edge.
+            float baseR = Mathf.Max(0.5f, MxConfig.SpoonRadius.Value + Mathf.Max(0f, MxConfig.SpoonStackRadius.Value) * (n - 1)) + Players.Radius(player);
+            float R = baseR;
+            float r2 = R * R;
+            float strength = Mathf.Max(0f, MxConfig.SpoonBend.Value);
+            float strs = Mathf.Max(0f, MxConfig.SpoonStackBend.Value);
+            // Example: bend 90, stack 0.5, three copies gives 90 * (1 + 0.5*2) = 180.
+            strength = strength * (1f + strs * (n - 1));
+            float edge = Mathf.Clamp01(MxConfig.SpoonEdgeFactor.Value);
+            // Scaled by the game's time scale, so bending stops while time is frozen.
+            float dt = Time.deltaTime * Mathf.Max(0f, TimeHandler.timeScale);
+
+            Vector2 me = transform.position;
+            bool vis = BodyVisibility.Visible(player);
+            bool bentAny = false;
+            if (strength > 0f && dt > 0f)
             {
-                enabled = false;
-                return;
-            }
-
-            Vector2 vel = (Vector2)move.velocity;
-            float speed = vel.magnitude;
-            // Very slow bullets are not steered, which also avoids dividing a near-zero velocity
-            // by its speed below.
-            if (speed < 1f)
-                return;
-
-            retarget -= dt;
-            if (retarget <= 0f || target == null || target.data == null || target.data.dead)
-            {
-                // The target search runs every 0.1 s or as soon as the target dies, not every
-                // frame.
-                retarget = 0.1f;
-                target = Find(vel / speed);
-            }
-            if (target == null)
-                return;
-
-            Vector2 to = (Vector2)target.transform.position - (Vector2)transform.position;
-            if (to.sqrMagnitude < 0.01f)
-                return;
-
-            // Turn toward the target by at most the bend rate this frame.
-            float wanted = Vector2.SignedAngle(vel, to);
-            float max = turn * dt;
-            MxNet.Turn(move, Mathf.Clamp(wanted, -max, max));
-        }
-
-        private Player Find(Vector2 heading)
-        {
-            if (PlayerManager.instance == null)
-                return null;
-            float range = Mathf.Max(0f, MxConfig.SpoonBulletRange.Value);
-            // The cone is a half-angle clamped to 1–180°. At 180° the cosine is -1, which accepts
-            // every direction.
-            float cos = Mathf.Cos(Mathf.Clamp(MxConfig.SpoonBulletCone.Value, 1f, 180f) * Mathf.Deg2Rad);
-            Vector2 from = transform.position;
-            Player best = null;
-            // Starting at range squared means only foes inside the range can win. A range of 0
-            // finds none.
-            float bestSqr = range * range;
-            foreach (var q in PlayerManager.instance.players)
-            {
-                if (q == null || q == owner || q.data == null || q.data.dead)
-                    continue;
-                if (q.teamID == owner.teamID || !q.gameObject.activeInHierarchy)
-                    continue;
-                Vector2 d = (Vector2)q.transform.position - from;
-                float sqr = d.sqrMagnitude;
-                // A foe exactly on the bullet is skipped, so the division below never divides by
-                // zero.
-                if (sqr > bestSqr || sqr < 0.0001f)
-                    continue;
-                if (Vector2.Dot(d / Mathf.Sqrt(sqr), heading) < cos)
-                    continue;
-                best = q;
-                bestSqr = sqr;
-            }
-            return best;
-        }
-    }
-
-    // After Gun.ApplyProjectileStats: give a Spoon holder's bullet its bend, and apply the
-    // local player's empowered shot.
-    [HarmonyPatch(typeof(Gun), "ApplyProjectileStats")]
-    internal static class MxGunPassSetupPatch
-    {
-        private static void Postfix(Gun __instance, GameObject obj)
-        {
-            if (obj == null || __instance == null)
-                return;
-            try
-            {
-                Player shooter = __instance.player;
-                if (shooter == null || shooter.data == null)
-                    return;
-
-                // The bullet is only set up once, even if the stats are applied again.
-                if (shooter.GetComponent<MxSpoon>() != null && MxConfig.SpoonBulletBend.Value > 0f &&
-                    obj.GetComponent<MxSpoonBullet>() == null)
+                foreach (Bullets.Entry b in Bullets.AllNoCopy())
                 {
-                    obj.AddComponent<MxSpoonBullet>().Init(shooter);
-                    MxLog.First("spoon_bullet", "There Is No Spoon: first own bullet set up to bend toward foes.");
-                }
+                    if (b.Go == null || b.Move == null) continue;
+                    if (!Bullets.IsEnemyOf(b, player)) continue;
+                    Vector2 bpos = (Vector2)b.Go.transform.position;
+                    Vector2 off = me - bpos;
+                    float d2 = off.sqrMagnitude;
+                    if (d2 > r2) continue;
 
-                // Only the local player's machine applies the empowered damage, since charges are
-                // only stored locally.
-                if (Players.IsLocal(shooter.data))
-                    MxEmpoweredShot.OnBulletSetup(shooter, obj);
+                    Vector2 vel = (Vector2)b.Move.velocity;
+                    // Nearly still bullets are skipped.
+                    if (vel.sqrMagnitude < 1f) continue;
+                    // A positive dot product means the bullet is closing in; bullets moving away
+                    // are left alone.
+                    if (Vector2.Dot(vel, off) <= 0f) continue; // predominantly moving away from the bending player
+
+                    float dist = Mathf.Sqrt(d2);
+                    // Full strength at the centre, dropping linearly to the edge factor at radius
+                    // R.
+                    float falloffF = Mathf.Lerp(1f, edge, dist / R);
+                    float cross = MxNet.Cross(vel, off);
+                    // The bend turns away from the side the player is on; a bullet heading
+                    // straight at the player has no side, so the id's parity picks one and keeps
+                    // it steady each frame.
+                    float dir = Mathf.Abs(cross) > 0.0001f ? -Mathf.Sign(cross) : (((b.Id & 1) == 0) ? 1f : -1f);
+                    MxNet.Turn(b.Move, dir * strength * falloffF * dt);
+                    bentAny = true;
+
+                    // Effects and log fire once per bullet id; the sound is also limited to once
+                    // every 0.15s.
+                    if (touched.Add(b.Id))
+                    {
+                        MxLog.First("spoon", "There Is No Spoon bent an enemy bullet for the first time.");
+                        if (vis)
+                            MxFx.Ripple(bpos, 1.2f, MxColors.A(MxColors.Pale, 0.8f), 0.25f);
+                        if (Time.time - lastSound > 0.15f)
+                        {
+                            lastSound = Time.time;
+                            Sfx.Play("mx_bend", 0.5f, Random.Range(0.9f, 1.12f));
+                        }
+                    }
+                    else if (vis && Random.value < 0.35f)
+                    {
+                        Fx.Spawn(Visuals.GlowSprite, bpos, 0f, 0.5f, 0.2f, MxColors.A(MxColors.Green, 0.45f), 0.25f, 12);
+                    }
+                }
             }
-            catch (System.Exception e) { MxLog.Warn("gunpass_setup", "Bullet setup (Spoon bend / empowered shot): " + e.Message); }
+            // Ids are only removed in bulk, so the set is cleared once it passes 1024 and old
+            // bullets can trigger the first-bend effect again.
+            if (touched.Count > 1024) touched.Clear();
+            if (vis && bentAny && Time.time >= nextRipple)
+            {
+                nextRipple = Time.time + 0.2f;
+                Fx.Ring(me, R * 0.6f, R * 2f, MxColors.A(MxColors.Green, 0.25f), 0.35f);
+            }
+            ShowField(vis, R);
         }
+
+        private void ShowField(bool on, float R)
+        {
+            if (!on) { if (field != null) field.enabled = false; return; }
+            if (field == null)
+                field = Fx.MakeSprite("XV_MxSpoonField", Fx.RingSprite, MxColors.A(MxColors.Green, 0.1f), 11);
+            field.enabled = true;
+            // The field sprite is drawn at diameter 2R with a 2% pulse.
+            float s = R * 2f * (1f + 0.02f * Mathf.Sin(Time.time * 4f));
+            field.transform.position = transform.position;
+            field.transform.localScale = new Vector3(s, s, 1f);
+            field.color = MxColors.A(MxColors.Green, 0.08f + 0.04f * Mathf.Sin(Time.time * 2.3f));
+        }
+
+        private void OnDisable() { if (field != null) field.enabled = false; }
+        private void OnDestroy() { if (field != null) Object.Destroy(field.gameObject); }
     }
 }
