@@ -11,7 +11,7 @@ namespace CrossverseCards.Core
     internal static class Fx
     {
         private static readonly Dictionary<string, Sprite> Sprites = new Dictionary<string, Sprite>();
-        private static readonly HashSet<string> MissingSprites = new HashSet<string>();
+        private static readonly HashSet<string> MissingTextures = new HashSet<string>();
         private static readonly Dictionary<string, Texture2D> Textures = new Dictionary<string, Texture2D>();
 
         internal static Sprite Sprite(string name, float pivotX = 0.5f, float pivotY = 0.5f)
@@ -39,11 +39,11 @@ namespace CrossverseCards.Core
             Texture2D cached;
             if (Textures.TryGetValue(name, out cached) && cached != null) return cached;
             // Missing names are remembered so a failing lookup warns and loads only once.
-            if (MissingSprites.Contains(name)) return null;
+            if (MissingTextures.Contains(name)) return null;
             cached = LoadTexture("CrossverseCards.Fx." + name + ".png");
             if (cached == null)
             {
-                MissingSprites.Add(name);
+                MissingTextures.Add(name);
                 return null;
             }
             Textures[name] = cached;

@@ -138,16 +138,16 @@ namespace CrossverseCards.Core
         {
             get
             {
-                // -2 marks the mask as not yet read. When no PlayerCollision exists, -5 is
-                // returned without caching, so a later call tries again.
+                // -2 marks the mask as not yet read. When no PlayerCollision exists, the default
+                // raycast layers are returned without caching, so a later call tries again.
                 if (Technique.terrainMask == -2)
                 {
                     PlayerCollision pc = UnityEngine.Object.FindObjectOfType<PlayerCollision>();
                     if (pc == null)
                     {
-                        return -5;
+                        return Physics2D.DefaultRaycastLayers;
                     }
-                    Technique.terrainMask = (int)pc.mask;
+                    Technique.terrainMask = pc.mask;
                 }
                 return Technique.terrainMask;
             }
@@ -307,7 +307,7 @@ namespace CrossverseCards.Core
         protected virtual void Start()
         {
             // Uses Unity's null comparison, so destroyed data counts as missing.
-            this.block = ((UnityEngine.Object)this.data != (UnityEngine.Object)null) ? this.data.block : null;
+            this.block = (this.data != null) ? this.data.block : null;
             if (this.block != null)
             {
                 // Only wired when a Block exists; otherwise OnBlock never runs.
@@ -344,7 +344,7 @@ namespace CrossverseCards.Core
             try
             {
                 // The owner may already be destroyed while the event still fires.
-                if ((UnityEngine.Object)this.data == (UnityEngine.Object)null || (UnityEngine.Object)this.player == (UnityEngine.Object)null)
+                if (this.data == null || this.player == null)
                 {
                     return;
                 }
@@ -361,7 +361,7 @@ namespace CrossverseCards.Core
             {
                 // The exception is logged here so one technique's failure does not propagate into
                 // the block event's caller.
-                Plugin.Log?.LogWarning((object)( this.GetType().Name + " block: " + (object)e));
+                Plugin.Log?.LogWarning(this.GetType().Name + " block: " + e);
             }
         }
 

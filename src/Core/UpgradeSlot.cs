@@ -120,11 +120,11 @@ namespace CrossverseCards.Core
                     }
                     else
                     {
-                        Plugin.Log?.LogWarning((object)("[UPGRADE SLOT] gate " + g.type + " not found in " + g.asm));
+                        Plugin.Log?.LogWarning("[UPGRADE SLOT] gate " + g.type + " not found in " + g.asm);
                     }
                 }
             }
-            Plugin.Log?.LogInfo((object)string.Format("[UPGRADE SLOT] using {0} dalvovik card gates", (object)UpgradeSlot.gateMethods.Count));
+            Plugin.Log?.LogInfo(string.Format("[UPGRADE SLOT] using {0} dalvovik card gates", UpgradeSlot.gateMethods.Count));
             return UpgradeSlot.gateMethods;
         }
 
@@ -220,12 +220,12 @@ namespace CrossverseCards.Core
             // A picker type of 0 is treated as a team pick.
             if (pt != null && Convert.ToInt32(pt) == 0)
             {
-                Player[] pub = pm.GetPlayersInTeam(id);
-                if (pub == null || pub.Length == 0)
+                Player[] team = pm.GetPlayersInTeam(id);
+                if (team == null || team.Length == 0)
                 {
                     return null;
                 }
-                return pub[0];
+                return team[0];
             }
             // Tries the id as a list index first, then falls back to matching playerID.
             if (id < pm.players.Count && pm.players[id] != null)
@@ -291,20 +291,20 @@ namespace CrossverseCards.Core
                     return;
                 }
                 // Clears any card a previous spawn left unconsumed.
-                UpgradeSlot.PendingForce = (GameObject)null;
+                UpgradeSlot.PendingForce = null;
                 bool enabled = UpgradeSlot.Enabled != null && UpgradeSlot.Enabled.Value;
                 List<GameObject> spawned = null;
                 int index = 0;
                 try
                 {
-                    spawned = UpgradeSlot.SpawnedField?.GetValue((object)__instance) as List<GameObject>;
+                    spawned = UpgradeSlot.SpawnedField?.GetValue(__instance) as List<GameObject>;
                     // The number of cards already spawned is this spawn's slot index.
                     index = (spawned != null) ? spawned.Count : 0;
 
                     if (index == 0)
                     {
                         // A new hand starts. Roll, once per hand, the chance that the upgrade slot is used and which slot it is.
-                        Transform[] ch = UpgradeSlot.ChildrenField?.GetValue((object)__instance) as Transform[];
+                        Transform[] ch = UpgradeSlot.ChildrenField?.GetValue(__instance) as Transform[];
                         // Falls back to 5 slots when the hand slots cannot be read.
                         int size = (ch != null && ch.Length > 0) ? ch.Length : 5;
                         UpgradeSlot.handHasUpgrade = false;
@@ -325,8 +325,8 @@ namespace CrossverseCards.Core
                 }
                 catch (Exception ex)
                 {
-                    UpgradeSlot.PendingForce = (GameObject)null;
-                    Plugin.Log?.LogWarning((object)("[UPGRADE SLOT] choosing failed: " + ex.Message));
+                    UpgradeSlot.PendingForce = null;
+                    Plugin.Log?.LogWarning("[UPGRADE SLOT] choosing failed: " + ex.Message);
                 }
                 // The upgrade slot is passed to the vanilla rule only while an upgrade is still
                 // pending, so the rule skips that slot in its count.
@@ -349,7 +349,7 @@ namespace CrossverseCards.Core
                 }
                 // Clears a forced card that GetRanomCard never consumed, so it cannot leak into a
                 // later draw.
-                UpgradeSlot.PendingForce = (GameObject)null;
+                UpgradeSlot.PendingForce = null;
                 try
                 {
                     CardInfo r = (__result != null) ? __result.GetComponent<CardInfo>() : null;
@@ -372,7 +372,7 @@ namespace CrossverseCards.Core
                         if (!UpgradeSlot.loggedOnce && UpgradeSlot.pendingName != null)
                         {
                             UpgradeSlot.loggedOnce = true;
-                            Plugin.Log?.LogInfo((object)("[UPGRADE SLOT] dealt " + real.cardName + " (chosen: " + UpgradeSlot.pendingName + ")"));
+                            Plugin.Log?.LogInfo("[UPGRADE SLOT] dealt " + real.cardName + " (chosen: " + UpgradeSlot.pendingName + ")");
                         }
                     }
                 }
@@ -381,7 +381,7 @@ namespace CrossverseCards.Core
                 }
                 finally
                 {
-                    UpgradeSlot.pendingName = (string)null;
+                    UpgradeSlot.pendingName = null;
                 }
             }
 
@@ -408,7 +408,7 @@ namespace CrossverseCards.Core
                 {
                     return true;
                 }
-                UpgradeSlot.PendingForce = (GameObject)null;
+                UpgradeSlot.PendingForce = null;
                 __result = f;
                 return false;
             }

@@ -28,7 +28,7 @@ namespace CrossverseCards.Core
         // ---- the current hand's plan and the current slot's candidate ----
 
         private static int need;        // vanilla cards this hand must show
-        private static int handSize = 5;    // slots in this hand
+        private static int handSize = DefaultHandSize;   // slots in this hand
         private static int dealt;       // vanilla cards already dealt in this hand
         private static readonly HashSet<int> ChosenSlots = new HashSet<int>();   // planned non-upgrade-slot indices that carry the cards
         private static string pendingName;  // candidate of the current slot
@@ -84,7 +84,7 @@ namespace CrossverseCards.Core
         {
             VanillaSlots.handSize = size;
             VanillaSlots.dealt = 0;
-            VanillaSlots.pendingName = (string)null;
+            VanillaSlots.pendingName = null;
             VanillaSlots.ChosenSlots.Clear();
             VanillaSlots.need = VanillaSlots.PerHand(size);
             if (VanillaSlots.need <= 0)
@@ -115,7 +115,7 @@ namespace CrossverseCards.Core
 
         internal static GameObject ChooseFor(CardChoice cc, int idx, List<GameObject> hand, int upgradeSlot)
         {
-            VanillaSlots.pendingName = (string)null;
+            VanillaSlots.pendingName = null;
             if (VanillaSlots.need <= 0 || VanillaSlots.dealt >= VanillaSlots.need || cc == null)
             {
                 return null;
@@ -152,7 +152,7 @@ namespace CrossverseCards.Core
                     if (!VanillaSlots.loggedEmpty)
                     {
                         VanillaSlots.loggedEmpty = true;
-                        Plugin.Log?.LogInfo((object)"[HAND RULES] vanilla slot: no vanilla card is enabled and allowed for this picker; slot rolled normally.");
+                        Plugin.Log?.LogInfo("[HAND RULES] vanilla slot: no vanilla card is enabled and allowed for this picker; slot rolled normally.");
                     }
                     return null;
                 }
@@ -161,7 +161,7 @@ namespace CrossverseCards.Core
             }
             catch (Exception e)
             {
-                Plugin.Log?.LogWarning((object)("[HAND RULES] vanilla slot failed: " + e.Message));
+                Plugin.Log?.LogWarning("[HAND RULES] vanilla slot failed: " + e.Message);
                 return null;
             }
         }
@@ -172,15 +172,15 @@ namespace CrossverseCards.Core
         {
             if (VanillaSlots.need <= 0)
             {
-                VanillaSlots.pendingName = (string)null;
+                VanillaSlots.pendingName = null;
                 return;
             }
             try
             {
                 // Any vanilla card counts toward the quota, planned or not, so a normal roll can
                 // fulfill it.
-                bool vany = VanillaSlots.IsVanilla(dealtSource);
-                if (vany)
+                bool isVanilla = VanillaSlots.IsVanilla(dealtSource);
+                if (isVanilla)
                 {
                     VanillaSlots.dealt++;
                 }
@@ -190,15 +190,15 @@ namespace CrossverseCards.Core
                     // This slot had no vanilla candidate: nothing to log.
                     return;
                 }
-                if (vany && !VanillaSlots.loggedDealt)
+                if (isVanilla && !VanillaSlots.loggedDealt)
                 {
                     VanillaSlots.loggedDealt = true;
-                    Plugin.Log?.LogInfo((object)string.Format("[HAND RULES] vanilla slot: dealt {0} ({1} of {2} slots per hand are vanilla).", (object)dealtSource.cardName, (object)VanillaSlots.need, (object)VanillaSlots.handSize));
+                    Plugin.Log?.LogInfo(string.Format("[HAND RULES] vanilla slot: dealt {0} ({1} of {2} slots per hand are vanilla).", dealtSource.cardName, VanillaSlots.need, VanillaSlots.handSize));
                 }
-                else if (!vany && !VanillaSlots.loggedReplaced)
+                else if (!isVanilla && !VanillaSlots.loggedReplaced)
                 {
                     VanillaSlots.loggedReplaced = true;
-                    Plugin.Log?.LogInfo((object)("[HAND RULES] vanilla slot: " + VanillaSlots.pendingName + " was replaced by " + ((dealtSource != null) ? dealtSource.cardName : "nothing") + " (another rule); a later slot catches up."));
+                    Plugin.Log?.LogInfo("[HAND RULES] vanilla slot: " + VanillaSlots.pendingName + " was replaced by " + ((dealtSource != null) ? dealtSource.cardName : "nothing") + " (another rule); a later slot catches up.");
                 }
             }
             catch
@@ -206,7 +206,7 @@ namespace CrossverseCards.Core
             }
             finally
             {
-                VanillaSlots.pendingName = (string)null;
+                VanillaSlots.pendingName = null;
             }
         }
 
