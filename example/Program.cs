@@ -17,8 +17,6 @@ using UnityEngine;
 
 internal static class Program
 {
-    private static readonly string[] Mods = { "RedRisingCards", "JJKCards", "MultiverseCards", "CrossverseCards" };
-
     private static int Main(string[] args)
     {
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
