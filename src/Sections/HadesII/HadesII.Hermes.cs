@@ -172,13 +172,13 @@ namespace CrossverseCards.Sections.HadesII
                 // lastSign is reset so a third tap cannot start a second dash right away.
                 lastSign = 0;
                 float dist = Mathf.Max(0.5f, HzCfg.HerDist.Value);
-                float mult = Mathf.Max(5f, HzCfg.HerDashSpeed.Value);
+                float dashSpeed = Mathf.Max(5f, HzCfg.HerDashSpeed.Value);
                 Vector2 dir = new Vector2(sign, 0f);
-                if (!HzDasher.Begin(player, dir, dist, mult)) return;
+                if (!HzDasher.Begin(player, dir, dist, dashSpeed)) return;
                 readyAt = Time.time + Cooldown;
                 // Phase is sent with the direction in x and y, and the trail lasts about the dash
                 // time plus 0.1 s.
-                HzNet.Fx(HzFxKind.Phase, player.playerID, dir.x, dir.y, Mathf.Max(0f, HzCfg.HerPhase.Value), dist / mult + 0.1f, 0f);
+                HzNet.Fx(HzFxKind.Phase, player.playerID, dir.x, dir.y, Mathf.Max(0f, HzCfg.HerPhase.Value), dist / dashSpeed + 0.1f, 0f);
                 HzLog.Once("hermes", "Hyper Sprint double-tap dash fired for the first time.");
                 return;
             }

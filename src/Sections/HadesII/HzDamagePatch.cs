@@ -62,9 +62,9 @@ namespace CrossverseCards.Sections.HadesII
             if (___data == null || direction == Vector2.zero) return;
             try
             {
-                Player z = ___data.player;
-                if (HzState.Frozen(z)) { direction = Vector2.zero; return; }
-                int chill = HzState.ChillStacks(z);
+                Player player = ___data.player;
+                if (HzState.Frozen(player)) { direction = Vector2.zero; return; }
+                int chill = HzState.ChillStacks(player);
                 if (chill > 0)
                     direction.x *= 1f - Mathf.Clamp(chill * Mathf.Max(0f, HzCfg.DemSlow.Value), 0f, 0.7f);
             }

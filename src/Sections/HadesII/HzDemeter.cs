@@ -53,8 +53,8 @@ namespace CrossverseCards.Sections.HadesII
                 HzBoon.Hurt(target, player, dmg, Vector2.up);
                 HzLog.Once("demeter_freeze", string.Format("Ice Strike Froze an enemy for the first time ({0:0} damage, {1:0.#}s).", dmg, freeze));
                 // With Freezer Burn, the fresh freeze detonates.
-                var aoe = player.GetComponent<HzFreezerBurn>();
-                if (aoe != null) aoe.Detonate(target);
+                var freezerBurn = player.GetComponent<HzFreezerBurn>();
+                if (freezerBurn != null) freezerBurn.Detonate(target);
                 return true;
             }
             // Stack is a struct, so the changed copy has to be written back.

@@ -66,8 +66,8 @@ namespace CrossverseCards.Sections.HadesII
                 float chance = HzState.DazeChance(__instance.player);
                 if (chance <= 0f) return;
                 // The chance is rolled per bullet.
-                int owner = bullet.GetComponent<PhotonView>() != null ? bullet.GetComponent<PhotonView>().ViewID : 0;
-                uint h = Hash(owner, randomSeed);
+                int viewID = bullet.GetComponent<PhotonView>() != null ? bullet.GetComponent<PhotonView>().ViewID : 0;
+                uint h = Hash(viewID, randomSeed);
                 // The low 16 bits pick the roll, bits 16 to 30 pick the angle and the top bit
                 // picks the side, so these are independent. With a chance of 0.25, a roll value of
                 // 0.2 veers and 0.3 does not.

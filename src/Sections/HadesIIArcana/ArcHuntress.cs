@@ -58,19 +58,19 @@ namespace CrossverseCards.Sections.HadesIIArcana
             if (moon == null) moon = Fx.MakeSprite("XV_ArcHuntMoon", ArcSprites.Crescent, Color.white, 27, null);
             if (glint == null) glint = Fx.MakeSprite("XV_ArcHuntGlint", Visuals.StarSprite, Color.white, 28, null);
             moon.enabled = glint.enabled = true;
-            float lS = Mathf.Abs(transform.lossyScale.x);
+            float scale = Mathf.Abs(transform.lossyScale.x);
             float a = Time.time * 2.4f;
             Vector2 c = transform.position;
             // Elliptical orbit 1.25 wide and 0.75 tall, scaled with the player.
-            Vector2 off = new Vector2(Mathf.Cos(a), Mathf.Sin(a) * 0.6f) * 1.25f * lS;
+            Vector2 off = new Vector2(Mathf.Cos(a), Mathf.Sin(a) * 0.6f) * 1.25f * scale;
             moon.transform.position = c + off;
-            float ms = 0.42f * lS * k;
+            float ms = 0.42f * scale * k;
             moon.transform.localScale = new Vector3(ms, ms, 1f);
             moon.transform.rotation = Quaternion.Euler(0f, 0f, a * Mathf.Rad2Deg + 90f);
             moon.color = ArcColors.A(ArcColors.Silver, 0.85f * k);
             // The star sits just outside the moon on the same orbit.
             glint.transform.position = c + off * 1.02f;
-            float gs = (0.30f + 0.12f * Mathf.Sin(Time.time * 11f)) * lS * k;
+            float gs = (0.30f + 0.12f * Mathf.Sin(Time.time * 11f)) * scale * k;
             glint.transform.localScale = new Vector3(gs, gs, 1f);
             glint.color = ArcColors.A(Color.white, 0.9f * k);
         }

@@ -130,11 +130,11 @@ namespace CrossverseCards.Sections.HadesIIArcana
             // The glyph faces one way; flip rather than rotate fully so it never lies on its back.
             bool left = dir.x < 0f;
             float bank = Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg;
-            float local = left ? bank - 180f : bank;
-            local = Mathf.Clamp(Mathf.DeltaAngle(0f, local), -40f, 40f);   // a head-tilt, not a cartwheel
+            float tilt = left ? bank - 180f : bank;
+            tilt = Mathf.Clamp(Mathf.DeltaAngle(0f, tilt), -40f, 40f);   // a head-tilt, not a cartwheel
             float run = Mathf.Sin((age + phase) * 22f);
             body.transform.position = pos + Vector2.up * (0.08f * run);
-            body.transform.rotation = Quaternion.Euler(0f, 0f, local + 4f * run);
+            body.transform.rotation = Quaternion.Euler(0f, 0f, tilt + 4f * run);
             body.transform.localScale = new Vector3(left ? -2.1f : 2.1f, 2.1f * (1f + 0.05f * run), 1f);
             body.color = ArcColors.A(Color.white, 0.95f * alpha);
             aura.transform.position = pos;

@@ -255,7 +255,7 @@ namespace CrossverseCards.Sections.HadesIIArcana
 
             // Wall first: the wave stops at the surface.
             float clear = Technique.CastTerrain(pos, dir, step + 0.35f, out Vector2 _);
-            bool grounded = clear < step + 0.35f;
+            bool hitWall = clear < step + 0.35f;
             pos += dir * Mathf.Min(step, Mathf.Max(0f, clear - 0.35f));
             // Distance counts the full step even when a wall shortened it; the wall ends the wave
             // on this frame anyway.
@@ -266,7 +266,7 @@ namespace CrossverseCards.Sections.HadesIIArcana
             Cut(prev);
             Draw();
 
-            if (grounded) { End(true); return; }
+            if (hitWall) { End(true); return; }
             if (travelled >= range) End(false);
         }
 

@@ -177,11 +177,11 @@ namespace CrossverseCards.Sections.Matrix
             chip.enabled = true;
             // The chip's offset and size follow the player's scale, so it stays above the head
             // when players are resized.
-            float ch = Mathf.Abs(transform.lossyScale.x);
-            chip.transform.position = transform.position + new Vector3(-0.75f * ch, 1.05f * ch, 0f);
+            float scale = Mathf.Abs(transform.lossyScale.x);
+            chip.transform.position = transform.position + new Vector3(-0.75f * scale, 1.05f * scale, 0f);
             // Mathf.Repeat produces a sawtooth of about 0.67 s. The ring grows up to 15% larger
             // while fading from 0.8 to 0.4 alpha, then snaps back.
-            float s = 0.32f * ch * (1f + 0.15f * Mathf.Repeat(Time.time * 1.5f, 1f));
+            float s = 0.32f * scale * (1f + 0.15f * Mathf.Repeat(Time.time * 1.5f, 1f));
             chip.transform.localScale = new Vector3(s, s, 1f);
             chip.color = MxColors.A(MxColors.Pale, 0.8f - 0.4f * Mathf.Repeat(Time.time * 1.5f, 1f));
         }

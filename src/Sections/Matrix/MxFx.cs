@@ -52,8 +52,8 @@ namespace CrossverseCards.Sections.Matrix
 					// Only speed already moving along the push counts; motion against it is
 					// dropped. Example: v = (5, 0), dir = (10, 0) keeps 5 and gives (15, 0); with
 					// v = (20, 0) only 8 is kept, giving (18, 0).
-					float opposing = Mathf.Max(0f, Vector2.Dot(v, dir.normalized));
-					VelocityField.SetValue(pv, dir + dir.normalized * Mathf.Min(opposing, 8f));
+					float along = Mathf.Max(0f, Vector2.Dot(v, dir.normalized));
+					VelocityField.SetValue(pv, dir + dir.normalized * Mathf.Min(along, 8f));
 				}
 				// Max, so a weaker knock never shortens a flying time that is already longer.
 				if (p.data.healthHandler != null) p.data.healthHandler.flyingFor = Mathf.Max(p.data.healthHandler.flyingFor, flying);

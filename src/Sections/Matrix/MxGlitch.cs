@@ -138,23 +138,23 @@ namespace CrossverseCards.Sections.Matrix
             var from = new Vector2(fx, fy);
             var to = new Vector2(tx, ty);
             bool seeIt = BodyVisibility.Visible(p);
-            float clear = Players.Radius(p);
+            float radius = Players.Radius(p);
 
             // A tear where you cut out, a tear where you land, and a beam between them;
             // drawn only when the player is visible.
             if (seeIt)
             {
-                MxFx.Tear(from, clear * 1.8f, clear * 1.1f, 7, 0.2f);
-                MxFx.CodeBurst(from, 10, clear * 1.4f, MxColors.A(MxColors.Green, 0.9f), 0.6f, 0.32f);
-                Fx.Spawn(Visuals.DotSprite, from, 0f, clear * 2f, clear * 2.6f, MxColors.A(MxColors.Green, 0.5f), 0.25f, 12);
+                MxFx.Tear(from, radius * 1.8f, radius * 1.1f, 7, 0.2f);
+                MxFx.CodeBurst(from, 10, radius * 1.4f, MxColors.A(MxColors.Green, 0.9f), 0.6f, 0.32f);
+                Fx.Spawn(Visuals.DotSprite, from, 0f, radius * 2f, radius * 2.6f, MxColors.A(MxColors.Green, 0.5f), 0.25f, 12);
             }
             // The player is moved on every client, including when the effects are hidden.
             Warp.MoveTo(p, to);
             Sfx.Play("mx_glitch", 0.85f, 1f, 0f);
             if (seeIt)
             {
-                MxFx.Tear(to, clear * 1.8f, clear * 1.1f, 6, 0.2f);
-                Fx.Ring(to, clear * 3f, clear, MxColors.A(MxColors.Pale, 0.9f), 0.25f);
+                MxFx.Tear(to, radius * 1.8f, radius * 1.1f, 6, 0.2f);
+                Fx.Ring(to, radius * 3f, radius, MxColors.A(MxColors.Pale, 0.9f), 0.25f);
                 Fx.Beam(from, to, 0.08f, MxColors.A(MxColors.Green, 0.35f), 0.15f);
             }
         }
@@ -182,12 +182,12 @@ namespace CrossverseCards.Sections.Matrix
             if (chip == null)
                 chip = Fx.MakeSprite("XV_MxGlitchChip", MxSprites.Glyph(3), Color.white, 28);
             chip.enabled = true;
-            float ch = Mathf.Abs(transform.lossyScale.x);
+            float scale = Mathf.Abs(transform.lossyScale.x);
             // There is a 6% chance per frame of a horizontal jump and 5% of a dim frame, which
             // makes the glyph look glitchy.
             float jitter = Random.value < 0.06f ? Random.Range(-0.08f, 0.08f) : 0f;
-            chip.transform.position = transform.position + new Vector3(0.75f * ch + jitter, 1.05f * ch, 0f);
-            float s = 0.3f * ch;
+            chip.transform.position = transform.position + new Vector3(0.75f * scale + jitter, 1.05f * scale, 0f);
+            float s = 0.3f * scale;
             chip.transform.localScale = new Vector3(s, s, 1f);
             chip.color = MxColors.A(MxColors.Green, Random.value < 0.05f ? 0.3f : 0.85f);
         }

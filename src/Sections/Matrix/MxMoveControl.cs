@@ -101,9 +101,9 @@ namespace CrossverseCards.Sections.Matrix
 		internal static void ClearAll()
 		{
 			// Iterates a copy, so Clear cannot change the dictionary during the loop.
-			foreach (var pair in new List<MxMover>(ByVel.Values))
+			foreach (var mover in new List<MxMover>(ByVel.Values))
 			{
-				if (pair != null) pair.Clear();
+				if (mover != null) mover.Clear();
 			}
 		}
 

@@ -250,7 +250,7 @@ namespace CrossverseCards.Sections.Matrix
             if (BodyVisibility.Visible(player))
             {
                 MxFx.Arc(d.Pos + Vector2.up * DartTime, at, MxColors.A(MxColors.Red, 0.9f), 0.12f, 0.12f, 4);
-                MxFx.Arc((Vector2)d.Pos, at, MxColors.A(Color.white, 0.8f), 0.05f, 0.1f, 4);
+                MxFx.Arc(d.Pos, at, MxColors.A(Color.white, 0.8f), 0.05f, 0.1f, 4);
                 Fx.Flash(at, 1.6f, MxColors.A(MxColors.Red, 0.7f), 0.12f);
                 Fx.Sparks(at, (at - d.From).normalized, 140f, 8, 4f, 10f, MxColors.Red, 0.25f, 0.1f);
             }

@@ -22,13 +22,12 @@ namespace CrossverseCards.Sections.Matrix
             int n = MxStack.Copies(player, "There Is No Spoon", MxConfig.SpoonMax.Value);
             // Radius grows by SpoonStackRadius per extra copy, is at least 0.5, then the player's
             // own radius is added so the field starts at the body's edge.
-            float baseR = Mathf.Max(0.5f, MxConfig.SpoonRadius.Value + Mathf.Max(0f, MxConfig.SpoonStackRadius.Value) * (n - 1)) + Players.Radius(player);
-            float R = baseR;
+            float R = Mathf.Max(0.5f, MxConfig.SpoonRadius.Value + Mathf.Max(0f, MxConfig.SpoonStackRadius.Value) * (n - 1)) + Players.Radius(player);
             float r2 = R * R;
             float strength = Mathf.Max(0f, MxConfig.SpoonBend.Value);
-            float strs = Mathf.Max(0f, MxConfig.SpoonStackBend.Value);
+            float stackBend = Mathf.Max(0f, MxConfig.SpoonStackBend.Value);
             // Example: bend 90, stack 0.5, three copies gives 90 * (1 + 0.5*2) = 180.
-            strength = strength * (1f + strs * (n - 1));
+            strength = strength * (1f + stackBend * (n - 1));
             float edge = Mathf.Clamp01(MxConfig.SpoonEdgeFactor.Value);
             // Scaled by the game's time scale, so bending stops while time is frozen.
             float dt = Time.deltaTime * Mathf.Max(0f, TimeHandler.timeScale);

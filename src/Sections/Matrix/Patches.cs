@@ -325,7 +325,7 @@ namespace CrossverseCards.Sections.Matrix
             float pullR = Mathf.Max(0.5f, MxConfig.RepPullRadius.Value);
             // The swallow radius grows by half the body radius, so a larger donor's decoy catches
             // bullets from farther out.
-            float abs = Mathf.Max(0.2f, MxConfig.RepAbsorbRadius.Value) + radius * 0.5f;
+            float absorbR = Mathf.Max(0.2f, MxConfig.RepAbsorbRadius.Value) + radius * 0.5f;
             float rate = Mathf.Max(0f, MxConfig.RepPullRate.Value);
             foreach (var e in Bullets.All())
             {
@@ -339,7 +339,7 @@ namespace CrossverseCards.Sections.Matrix
                 // Bullets past the pull radius are skipped before the swallow test, so swallowing
                 // only happens inside the pull radius.
                 if (dist > pullR) continue;
-                if (dist <= abs)
+                if (dist <= absorbR)
                 {
                     absorbed++;
                     Fx.Ring(bp, 0.2f, 1.3f, MxColors.A(MxColors.Pale, 0.9f), 0.25f);
