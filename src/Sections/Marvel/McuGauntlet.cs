@@ -33,10 +33,10 @@ namespace CrossverseCards.Sections.Marvel
             // A spent Gauntlet does nothing until the set is cleared.
             if (!IsLocal || !Alive || Used) return;
 
-            bool over = false;
+            bool anyEnemy = false;
             // With no enemies in play, the snap is not spent.
-            foreach (Player e in McuNet.Enemies(player)) { over = true; break; }
-            if (!over) return;
+            foreach (Player e in McuNet.Enemies(player)) { anyEnemy = true; break; }
+            if (!anyEnemy) return;
 
             // The fraction is capped at 0.99, so one snap never takes all of an enemy's health.
             float fraction = Mathf.Clamp(McuCfg.IgFraction.Value, 0f, 0.99f);
@@ -76,21 +76,21 @@ namespace CrossverseCards.Sections.Marvel
                 // The damage is a share of current health, not maximum health. At 80 health and a
                 // 0.5 fraction, the loss is 40.
                 float loss = e.data.health * fraction;
-                Vector2 hp = e.transform.position;
+                Vector2 hitAt = e.transform.position;
 
                 // Very small losses are skipped, so enemies who are nearly dead do not take a hit
                 // that does nothing.
                 if (loss > 0.01f)
-                    try { h.TakeDamage(Vector2.down * loss, hp, null, c, false, true); } catch (Exception ex) { McuLog.Warn("Snap damage", ex); }
+                    try { h.TakeDamage(Vector2.down * loss, hitAt, null, c, false, true); } catch (Exception ex) { McuLog.Warn("Snap damage", ex); }
 
                 // A spray of sand from each enemy.
                 for (int k = 0; k < 26; k++)
                 {
                     Vector2 o = UnityEngine.Random.insideUnitCircle * Players.Radius(e);
                     Color sand = Color.Lerp(new Color(0.55f, 0.42f, 0.3f), new Color(0.85f, 0.75f, 0.6f), UnityEngine.Random.value);
-                    Fx.Spark(hp + o, new Vector2(UnityEngine.Random.Range(2f, 7f), UnityEngine.Random.Range(1f, 5f)), 0.14f, sand, UnityEngine.Random.Range(0.6f, 1.2f), 17);
+                    Fx.Spark(hitAt + o, new Vector2(UnityEngine.Random.Range(2f, 7f), UnityEngine.Random.Range(1f, 5f)), 0.14f, sand, UnityEngine.Random.Range(0.6f, 1.2f), 17);
                 }
-                Fx.Flash(hp, 3f, McuColors.A(McuColors.Gold, 0.7f), 0.3f);
+                Fx.Flash(hitAt, 3f, McuColors.A(McuColors.Gold, 0.7f), 0.3f);
             }
         }
     }

@@ -249,7 +249,7 @@ public class McuHammer : MonoBehaviour
         if (Players.Networked)
             NetworkingManager.RPC_Others(typeof(McuMjolnir), nameof(McuMjolnir.McuBoltFx),
                 new object[] { at.x, at.y, radius, storm });
-        var struck2 = new List<Player>();
+        var victims = new List<Player>();
         foreach (var e in McuNet.Enemies(owner))
         {
             var ep = (Vector2)e.transform.position;
@@ -257,7 +257,7 @@ public class McuHammer : MonoBehaviour
             // A player standing almost on the blast centre gets an upward direction, so
             // normalizing never receives a zero vector.
             McuNet.Damage(e, owner, (ep - at).sqrMagnitude > 0.01f ? ep - at : Vector2.up, dmg);
-            struck2.Add(e);
+            victims.Add(e);
         }
 
         if (!storm) return;
@@ -278,7 +278,7 @@ public class McuHammer : MonoBehaviour
             {
                 // Everyone caught in the blast, and every earlier link, is excluded, so a chain
                 // never hits the same player twice.
-                if (struck2.Contains(e)) continue;
+                if (victims.Contains(e)) continue;
                 float d = Vector2.Distance(from, e.transform.position);
                 if (d < best) { best = d; next = e; }
             }
@@ -289,7 +289,7 @@ public class McuHammer : MonoBehaviour
                 NetworkingManager.RPC_Others(typeof(McuMjolnir), nameof(McuMjolnir.McuArcFx),
                     new object[] { from.x, from.y, to.x, to.y });
             McuNet.Damage(next, owner, to - from, chainDmg);
-            struck2.Add(next);
+            victims.Add(next);
             // Each arc starts from the last victim, so the chain hops outward. A chain count of 3
             // can reach three new players.
             from = to;

@@ -75,8 +75,8 @@ public class McuRepulsor : BlockTechnique, IMcuGauge
         var aim = AimOwner();
         float max = Mathf.Max(2f, McuCfg.RpLength.Value);
         float width = Width;
-        float dmgW = DamageFor(player) * Technique.DamageScale(Gun);
-        int hit = Beam(player, data, aim, max, width, dmgW,
+        float dmg = DamageFor(player) * Technique.DamageScale(Gun);
+        int hit = Beam(player, data, aim, max, width, dmg,
             Mathf.Max(0f, McuCfg.RpLaunch.Value), Mathf.Max(0f, McuCfg.RpRecoil.Value),
             out var origin, out var end, out bool hitWall);
 
@@ -256,7 +256,7 @@ public class McuArcReactor : MonoBehaviour
             return;
         }
         if (ring == null) ring = Fx.MakeSprite("XV_McuArcRing", McuSprites.Hex, Color.white, 11);
-        if (glow == null) glow = Fx.MakeSprite("XV_McuArcGlow", Visuals.GlowSprite, Color.white, 10);
+        if (glow == null) glow = Fx.MakeSprite("XV_McuArcGlow", Visuals.GlowSprite, Color.white, ZDraw.Aura);
         ring.enabled = glow.enabled = true;
 
         float frac = Max > 0f ? shield / Max : 0f;

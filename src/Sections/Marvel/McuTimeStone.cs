@@ -52,12 +52,12 @@ namespace CrossverseCards.Sections.Marvel
             float radius = Mathf.Max(1f, McuCfg.TsRadius.Value);
             // The use number is sent with the RPC and not added to on each side, so a repeated or
             // late message cannot spend more than one use.
-            int now = used + 1;
+            int useNumber = used + 1;
             // The local call goes through the same path as the remote ones, so every client
             // updates its own counters and field the same way.
-            McuTimeBend(player.playerID, seconds, radius, now);
-            if (Players.Networked) NetworkingManager.RPC_Others(typeof(McuTimeStone), nameof(McuTimeBend), player.playerID, seconds, radius, now);
-            McuLog.Once("time", "Time Stone woke at low health (" + seconds.ToString("0.#") + "s field, radius " + radius.ToString("0.#") + ", use " + now + "/" + Uses + " this point).");
+            McuTimeBend(player.playerID, seconds, radius, useNumber);
+            if (Players.Networked) NetworkingManager.RPC_Others(typeof(McuTimeStone), nameof(McuTimeBend), player.playerID, seconds, radius, useNumber);
+            McuLog.Once("time", "Time Stone woke at low health (" + seconds.ToString("0.#") + "s field, radius " + radius.ToString("0.#") + ", use " + useNumber + "/" + Uses + " this point).");
         }
 
         private void OnDestroy() { McuRegistry<McuTimeStone>.All.Remove(this); }

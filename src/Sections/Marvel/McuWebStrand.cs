@@ -46,9 +46,9 @@ namespace CrossverseCards.Sections.Marvel
             Vector2 end = Vector2.Lerp(a, b, grow);
             // Alpha drops only in the last 0.12 s; with life 1 s and age 0.94 the fade is 0.5.
             float fade = Mathf.Clamp01((life - age) / 0.12f);
-            bool showL = Core.BodyVisibility.Visible(from);
-            line.enabled = core.enabled = showL;
-            if (!showL) return;
+            bool visible = Core.BodyVisibility.Visible(from);
+            line.enabled = core.enabled = visible;
+            if (!visible) return;
             Fx.Stretch(line, a, end, 0.22f);
             Fx.Stretch(core, a, end, 0.07f);
             line.color = McuColors.A(McuColors.Web, 0.45f * fade);

@@ -39,13 +39,13 @@ namespace CrossverseCards.Sections.Marvel
             age += Time.deltaTime;
             if (player == null || age >= life || player.data == null || player.data.dead)
             { Destroy(gameObject); return; }
-            bool showW = Core.BodyVisibility.Visible(player);
-            splat.enabled = showW;
-            if (!showW) return;
+            bool visible = Core.BodyVisibility.Visible(player);
+            splat.enabled = visible;
+            if (!visible) return;
             // The splat inherits the player's scale, so dividing by it keeps the size tied to the
             // radius alone; the 0.01 floor avoids dividing by zero.
-            float lS = Mathf.Abs(player.transform.lossyScale.x);
-            float inv = 1f / Mathf.Max(0.01f, lS);
+            float scale = Mathf.Abs(player.transform.lossyScale.x);
+            float inv = 1f / Mathf.Max(0.01f, scale);
             float r = Players.Radius(player);
             // Diameter about 2.6 radii, breathing by plus or minus 4 percent.
             float s = r * 2.6f * inv * (1f + 0.04f * Mathf.Sin(age * 7f));

@@ -180,10 +180,10 @@ namespace CrossverseCards.Sections.StarWars
         {
             // The entry lives outside the STAR WARS sections, so the prefix loop below never
             // resets the marker itself. A fresh file reads 0, which always triggers one reset.
-            ConfigEntry<int> file = c.Bind("Meta", "StarWarsDefaultsVersion", 0, "Internal. Lets updates reset the STAR WARS defaults.");
+            ConfigEntry<int> version = c.Bind("Meta", "StarWarsDefaultsVersion", 0, "Internal. Lets updates reset the STAR WARS defaults.");
             // Equal or newer marker: the file is already current, so hand edits made since the
             // last reset survive.
-            if (file.Value >= DefaultsVersion)
+            if (version.Value >= DefaultsVersion)
             {
                 return;
             }
@@ -203,7 +203,7 @@ namespace CrossverseCards.Sections.StarWars
 
             // Stamped only after the reset, so a run that fails partway resets again on the next
             // launch.
-            file.Value = DefaultsVersion;
+            version.Value = DefaultsVersion;
             // Saves at once so the new values and the marker reach the file even if the game never
             // saves it again.
             c.Save();

@@ -257,7 +257,7 @@ namespace CrossverseCards.Sections.StarWars
                 h = (h ^ salt) * 16777619;
                 // This final avalanche spreads the high bits into the low ones before the modulo.
                 // Without it, nearby hit points would give clustered rolls.
-                h = unchecked((h ^ ((int)((uint)h >> 13))) * (int)0x5bd1e995);
+                h = unchecked((h ^ ((int)((uint)h >> 13))) * 0x5bd1e995);
                 h = h ^ ((int)((uint)h >> 15));
                 // The result is in [0, 0.9999] in steps of 0.0001, so a chance of 0 never passes
                 // and a chance of 0.9 passes nine times in ten.
@@ -266,14 +266,14 @@ namespace CrossverseCards.Sections.StarWars
         }
 
         /// <summary>Fires a bolt for the wearer back along the incoming path with a random spread.</summary>
-        internal static void Ricochet(Player wearer, ProjectileHit bullet, Vector2 hitPoint, Vector2 vel, float roll2)
+        internal static void Ricochet(Player wearer, ProjectileHit bullet, Vector2 hitPoint, Vector2 vel, float spreadRoll)
         {
             // A near-zero velocity has no usable direction, so the bolt falls back to going
             // straight up.
             Vector2 incoming = vel.sqrMagnitude > 0.01f ? -vel.normalized : Vector2.up;
-            // roll2 is in [0,1), which maps to a spread between -30 and +30 degrees around the
+            // spreadRoll is in [0,1), which maps to a spread between -30 and +30 degrees around the
             // reversed incoming path.
-            Vector2 outDir = SwAim.Rotate(incoming, Mathf.Lerp(-30f, 30f, roll2));
+            Vector2 outDir = SwAim.Rotate(incoming, Mathf.Lerp(-30f, 30f, spreadRoll));
             float dmg = SwAim.BulletDamage(bullet) * Mathf.Max(0f, SwCfg.BkRicochetDamage.Value);
             SwBolt.Spawn(wearer, hitPoint + outDir * 0.3f, outDir, 55f, dmg, SwColors.Silver, 0.13f);
             Fx.Flash(hitPoint, 1.4f, SwColors.A(SwColors.Silver, 0.9f), 0.12f);
@@ -414,10 +414,10 @@ namespace CrossverseCards.Sections.StarWars
                     return false;
                 }
 
-                float mult = SwBeskarEffect.Reduction(wearer);
-                if (mult <= 0f) return true;
+                float reduction = SwBeskarEffect.Reduction(wearer);
+                if (reduction <= 0f) return true;
                 // Scale dealDamageMultiplierr for this hit and restore it in the postfix.
-                float m = Mathf.Clamp(1f - mult, 0.01f, 1f);
+                float m = Mathf.Clamp(1f - reduction, 0.01f, 1f);
                 if (m >= 0.999f) return true;
                 __instance.dealDamageMultiplierr *= m;
                 // A nonzero __state is the only signal for the postfix to restore the multiplier.

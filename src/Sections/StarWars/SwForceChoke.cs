@@ -141,8 +141,8 @@ namespace CrossverseCards.Sections.StarWars
             // Only the owner's client deals damage and knockback, so hits land once and not on
             // every client.
             if (p == null || p.data == null || !Util.Players.IsLocal(p.data)) return;
-            var owner = p.data.weaponHandler != null ? p.data.weaponHandler.gun : null;
-            float damage = Mathf.Max(0f, SwCfg.TdDamage.Value) * Technique.DamageScale(owner) * (1f + Mathf.Max(0f, SwCfg.TdStackDamage.Value) * (copies - 1));
+            var gun = p.data.weaponHandler != null ? p.data.weaponHandler.gun : null;
+            float damage = Mathf.Max(0f, SwCfg.TdDamage.Value) * Technique.DamageScale(gun) * (1f + Mathf.Max(0f, SwCfg.TdStackDamage.Value) * (copies - 1));
             float edge = Mathf.Clamp01(SwCfg.TdEdge.Value);
             float launch = Mathf.Max(0f, SwCfg.TdLaunch.Value);
 

@@ -110,20 +110,20 @@ namespace CrossverseCards.Sections.StarWars
 
             // At most two chain links, matching the three target IDs sent over the network.
             int chains = Mathf.Clamp(SwCfg.FlChains.Value, 0, 2);
-            float reach2 = Mathf.Max(0.5f, SwCfg.FlChainRange.Value);
+            float chainReach = Mathf.Max(0.5f, SwCfg.FlChainRange.Value);
             for (int i = 0; i < chains; i++)
             {
                 Vector2 from = (Vector2)list[list.Count - 1].transform.position;
-                // Starting at reach2 means only enemies strictly closer than the chain range can
+                // Starting at chainReach means only enemies strictly closer than the chain range can
                 // be picked.
-                Player next = null; float bd = reach2;
+                Player next = null; float bestD = chainReach;
                 foreach (Player e in SwAim.Enemies(this.player))
                 {
                     // Chain targets skip the visibility check the first target needs, and each hop
                     // measures from the last target added.
                     if (list.Contains(e)) continue;
                     float d = Vector2.Distance(from, (Vector2)e.transform.position);
-                    if (d < bd) { bd = d; next = e; }
+                    if (d < bestD) { bestD = d; next = e; }
                 }
                 if (next == null) break;
                 list.Add(next);

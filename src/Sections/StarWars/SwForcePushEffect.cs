@@ -157,7 +157,7 @@ namespace CrossverseCards.Sections.StarWars
             float halfAngle = Mathf.Clamp(SwCfg.FpAngle.Value, 5f, 180f);
             // Deflected bullets keep their own speed but never drop below this minimum of 5, so a
             // slow bullet is not left hanging in place.
-            float flatten = Mathf.Max(5f, SwCfg.FpBulletSpeed.Value);
+            float minSpeed = Mathf.Max(5f, SwCfg.FpBulletSpeed.Value);
 
             foreach (Bullets.Entry bullet in Bullets.All())
             {
@@ -176,7 +176,7 @@ namespace CrossverseCards.Sections.StarWars
                 Vector2 toward = dist > 0.01f ? to / dist : aim;
                 // Half aim and half radial, so bullets fan outward instead of all lining up.
                 Vector2 blended = (aim * 0.5f + toward * 0.5f).normalized;
-                float speed = Mathf.Max(flatten, ((Vector2)bullet.Move.velocity).magnitude);
+                float speed = Mathf.Max(minSpeed, ((Vector2)bullet.Move.velocity).magnitude);
                 bullet.Move.velocity = blended * speed;
                 Fx.Flash((Vector2)bullet.Go.transform.position, 0.8f, SwColors.A(SwColors.Force, 0.6f), 0.12f);
             }

@@ -50,10 +50,10 @@ namespace CrossverseCards.Sections.StarWars
             if (!Until.TryGetValue(targetID, out prev) || prev < until) Until[targetID] = until;
 
             // Restart the caster's Force Choke cooldown.
-            var emit = caster != null ? caster.GetComponent<SwForceChokeEffect>() : null;
+            var choke = caster != null ? caster.GetComponent<SwForceChokeEffect>() : null;
             // The cooldown starts here instead of at cast time, so every client, the caster's
             // included, agrees on when it was used.
-            if (emit != null) emit.readyAt = Time.time + SwForceChokeEffect.CooldownFor(caster);
+            if (choke != null) choke.readyAt = Time.time + SwForceChokeEffect.CooldownFor(caster);
 
             var color = SwColors.HoldOf(caster);
             SwHoldFx.Show(target, caster, seconds, color);

@@ -68,8 +68,8 @@ public class SwSaberSwingFx : MonoBehaviour
     internal static void ClearAll()
     {
         // Iterates a copy because OnDestroy removes entries from the dictionary.
-        foreach (var kv in new List<SwSaberSwingFx>(ByPlayer.Values))
-            if (kv != null) Destroy(kv.gameObject);
+        foreach (var fx in new List<SwSaberSwingFx>(ByPlayer.Values))
+            if (fx != null) Destroy(fx.gameObject);
         ByPlayer.Clear();
     }
 
@@ -106,12 +106,12 @@ public class SwSaberSwingFx : MonoBehaviour
         float scale = SwAim.Scale(player);
         Vector2 c = player.transform.position;
         Vector2 aim = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-        Vector2 tip = c + aim * 0.55f * scale;
+        Vector2 hilt = c + aim * 0.55f * scale;
         // The end never sits closer than 0.58×scale, just past the 0.55×scale base, so the blade
         // keeps a small visible length while faded.
         Vector2 end = c + aim * Mathf.Max(0.58f * scale, reach * fade);
         float width = 0.15f * scale * (hot ? 1.2f : 1f);
-        blade.Draw(tip, end, width, color, 1f, hot, 0.5f * scale);
+        blade.Draw(hilt, end, width, color, 1f, hot, 0.5f * scale);
         // Trails are spawned only while the blade is actually sweeping, at most once per 0.012 s.
         if (t > 0.02f && t < 0.98f)
         {
@@ -119,7 +119,7 @@ public class SwSaberSwingFx : MonoBehaviour
             if (trailTimer <= 0f)
             {
                 trailTimer = 0.012f;
-                Fx.Beam(tip, end, width * 3.2f, SwColors.A(color, 0.3f), 0.14f);
+                Fx.Beam(hilt, end, width * 3.2f, SwColors.A(color, 0.3f), 0.14f);
             }
         }
     }

@@ -260,8 +260,8 @@ namespace CrossverseCards.Sections.StarWars
 
             // Height scales with the body but never drops below 0.8, so dots stay clear of small
             // players.
-            float moved = Mathf.Max(0.8f, Mathf.Abs(transform.lossyScale.x));
-            Vector2 above = (Vector2)transform.position + Vector2.up * (1.42f * moved);
+            float scale = Mathf.Max(0.8f, Mathf.Abs(transform.lossyScale.x));
+            Vector2 above = (Vector2)transform.position + Vector2.up * (1.42f * scale);
             for (int i = 0; i < n; i++)
             {
                 ISwGauge g = gauges[i];

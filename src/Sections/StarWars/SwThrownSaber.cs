@@ -80,8 +80,8 @@ public class SwThrownSaber : MonoBehaviour
     internal static void ClearAll()
     {
         // Iterates a copy because OnDestroy removes entries from the dictionary.
-        foreach (var kv in new List<SwThrownSaber>(ByOwner.Values))
-            if (kv != null) Destroy(kv.gameObject);
+        foreach (var saber in new List<SwThrownSaber>(ByOwner.Values))
+            if (saber != null) Destroy(saber.gameObject);
         ByOwner.Clear();
     }
 
