@@ -188,10 +188,10 @@ namespace CrossverseCards.Sections.Crossover
                 // hit, and the motion is not mostly straight down, so knockback and falls are not
                 // counted.
                 bool asked = now - lastInput <= InputWindow;
-                bool fell = data.healthHandler != null && data.healthHandler.flyingFor > 0f;
+                bool launched = data.healthHandler != null && data.healthHandler.flyingFor > 0f;
                 // Falling means at least 85% of the displacement is downward.
                 bool falling = delta.y < -0.85f * delta.magnitude;
-                if (speed >= DashSpeed && asked && !fell && !falling)
+                if (speed >= DashSpeed && asked && !launched && !falling)
                 {
                     dashing = true;
                     // The dash is measured from the position about 80ms back, where the burst

@@ -31,27 +31,27 @@ namespace CrossverseCards.Sections.Crossover
             float launch = CxCfg.GkLaunch.Value + CxCfg.GkRageLaunch.Value * lost;
 
             Vector2 aim = AimOwner();
-            Vector2 origin2 = (Vector2)transform.position;
+            Vector2 origin = (Vector2)transform.position;
             // The wave is drawn locally, and the RPC shows it to others; hits below are decided
             // here only.
-            CxGkWave(player.playerID, origin2.x, origin2.y, aim.x, aim.y, reach, lost);
+            CxGkWave(player.playerID, origin.x, origin.y, aim.x, aim.y, reach, lost);
             if (Players.Networked)
             {
                 NetworkingManager.RPC_Others(typeof(CxGammaEffect), nameof(CxGkWave),
-                    player.playerID, origin2.x, origin2.y, aim.x, aim.y, reach, lost);
+                    player.playerID, origin.x, origin.y, aim.x, aim.y, reach, lost);
             }
 
             // Every enemy within reach, inside the cone and in clear sight is hit.
             foreach (Player q in CxNet.Enemies(player))
             {
-                Vector2 to = (Vector2)q.transform.position - origin2;
+                Vector2 to = (Vector2)q.transform.position - origin;
                 float dist = to.magnitude;
                 if (dist > reach + Players.Radius(q)) continue;
                 // Targets closer than 0.5 skip the cone test, since the angle is unreliable at
                 // near zero distance.
                 if (dist > 0.5f && Vector2.Angle(aim, to) > half) continue;
                 // Line of sight from the origin is required.
-                if (!CxAim.Clear(origin2, q.transform.position)) continue;
+                if (!CxAim.Clear(origin, q.transform.position)) continue;
                 CxNet.Hit(player, q, aim, damage, (aim + Vector2.up * 0.3f).normalized * launch, 0.5f);
             }
 

@@ -20,14 +20,14 @@ namespace CrossverseCards.Sections.Crossover
             StartCooldown(CxCfg.DsCooldown.Value);
 
             Vector2 aim = AimOwner();
-            Vector2 origin2 = (Vector2)transform.position;
+            Vector2 origin = (Vector2)transform.position;
             // Spawned locally first, then sent to the others, so every client builds the same pair
             // of discs.
-            CxDsThrow(player.playerID, origin2.x, origin2.y, aim.x, aim.y);
+            CxDsThrow(player.playerID, origin.x, origin.y, aim.x, aim.y);
             if (Players.Networked)
             {
                 NetworkingManager.RPC_Others(typeof(CxScissorsEffect), nameof(CxDsThrow),
-                    player.playerID, origin2.x, origin2.y, aim.x, aim.y);
+                    player.playerID, origin.x, origin.y, aim.x, aim.y);
             }
 
             CxLog.Once("scissors", "Destructo Scissors thrown.");

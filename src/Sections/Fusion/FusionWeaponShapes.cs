@@ -203,7 +203,7 @@ namespace CrossverseCards.Sections.Fusion
             }
 
             if (Random.value < 0.6f)
-                Fx.Spark(pos + perp * Random.Range(-half, half), -dir * 5f + (Vector2)Random.insideUnitCircle * 2f,
+                Fx.Spark(pos + perp * Random.Range(-half, half), -dir * 5f + Random.insideUnitCircle * 2f,
                     0.1f, WfColors.Pulse, 0.2f, 17);
 
             // Thins out as it spends its range.

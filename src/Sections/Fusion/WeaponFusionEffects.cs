@@ -88,8 +88,8 @@ public abstract class WfEffect : Technique
 		{
 			// A throw that comes within 1.5 s of a cut ignores the cooldown, so a cut-then-throw
 			// combo can fire twice in a row.
-			bool flag = a.Kind == WfKind.Throw && Time.time - lastCutAt < 1.5f;
-			if (!(Time.time < readyAt) || flag)
+			bool comboThrow = a.Kind == WfKind.Throw && Time.time - lastCutAt < 1.5f;
+			if (!(Time.time < readyAt) || comboThrow)
 			{
 				if (Accept(a))
 				{
@@ -132,12 +132,12 @@ public static class WfNet
 		{
 			try
 			{
-				Vector2 vector = new Vector2(dx, dy);
+				Vector2 dir = new Vector2(dx, dy);
 				// A zero direction would normalise to zero; right is used instead so riders still
 				// have a heading.
-				if (vector.sqrMagnitude < 1E-09f)
+				if (dir.sqrMagnitude < 1E-09f)
 				{
-					vector = Vector2.right;
+					dir = Vector2.right;
 				}
 				WfKind wfKind = (WfKind)kind;
 				// Power is clamped to 0..1 before blending, so an out-of-range value cannot push k
@@ -160,24 +160,23 @@ public static class WfNet
 					k = 1.15f;
 					break;
 				}
-				float k2 = k;
 				WfShot shot = new WfShot
 				{
 					P = p,
 					IsOwner = Players.IsLocal(p.data),
 					Kind = wfKind,
 					Origin = new Vector2(ox, oy),
-					Dir = vector.normalized,
+					Dir = dir.normalized,
 					End = new Vector2(ex, ey),
 					Power = powerT,
-					K = Mathf.Max(0.1f, k2),
+					K = Mathf.Max(0.1f, k),
 					Scale = CxNet.Scale(p)
 				};
 				WfRiders.Spawn(fusion, shot);
 			}
-			catch (Exception ex2)
+			catch (Exception e)
 			{
-				WfLog.Warn("spawn " + fusion, ex2);
+				WfLog.Warn("spawn " + fusion, e);
 			}
 		}
 	}

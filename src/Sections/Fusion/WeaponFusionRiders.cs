@@ -149,13 +149,11 @@ internal static class WfCfg
 
 	internal static void Bind(ConfigFile c)
 	{
-		// The section text here repeats G literally; if G is changed, this text must change with
-		// it or the settings split into two sections.
-		SecondWeaponFuses = c.Bind("WEAPON FUSION - General", "SecondWeaponFuses", defaultValue: true, "A second weapon (gun replacer) dealt to someone who already holds one shows up as the fusion of the two instead.");
+		SecondWeaponFuses = c.Bind(G, "SecondWeaponFuses", defaultValue: true, "A second weapon (gun replacer) dealt to someone who already holds one shows up as the fusion of the two instead.");
 		// Tap and full power are the ends of a linear blend by charge: with 0.6 and 1.25, a half
 		// charge gives 0.6 + 0.5 × 0.65 = 0.925.
-		TapPower = c.Bind("WEAPON FUSION - General", "TapPower", 0.6f, "Fusion strength for an uncharged tap of a charge weapon (Pulse Fist, Energy Discharge).");
-		FullPower = c.Bind("WEAPON FUSION - General", "FullPower", 1.25f, "Fusion strength for a fully charged Pulse Fist punch or Energy Discharge beam.");
+		TapPower = c.Bind(G, "TapPower", 0.6f, "Fusion strength for an uncharged tap of a charge weapon (Pulse Fist, Energy Discharge).");
+		FullPower = c.Bind(G, "FullPower", 1.25f, "Fusion strength for a fully charged Pulse Fist punch or Energy Discharge beam.");
 		string section = "WEAPON FUSION - Pulse Crescent";
 		CrCooldown = c.Bind(section, "Cooldown", 0.7f, "Seconds between crescents.");
 		CrDamage = c.Bind(section, "Damage", 30f, "Damage to each enemy the crescent passes.");

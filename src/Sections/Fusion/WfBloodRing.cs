@@ -89,16 +89,15 @@ namespace CrossverseCards.Sections.Fusion
             // point can be crossed by the band more than once.
             center += vel * dt;
 
-            const int n = N;
-            for (int i = 0; i <= n; i++)
+            for (int i = 0; i <= N; i++)
             {
-                float ang = i * Mathf.PI * 2f / n;
+                float ang = i * Mathf.PI * 2f / N;
                 pts[i] = center + new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * r;
             }
             // Full strength for the first 80% of life, then a linear fade to 0. At f = 0.9, e =
             // 0.5.
             float e = f < 0.8f ? 1f : Mathf.Clamp01(1f - (f - 0.8f) / 0.2f);
-            strip.Draw(pts, n + 1, band, e);
+            strip.Draw(pts, N + 1, band, e);
             glow.transform.position = center;
             glow.transform.localScale = Vector3.one * (r / r0);
             glow.color = WfColors.A(WfColors.Blood, 0.30f * e);

@@ -169,16 +169,16 @@ namespace CrossverseCards.Sections.Fusion
                     dir = new Vector2(Mathf.Cos(na * Mathf.Deg2Rad), Mathf.Sin(na * Mathf.Deg2Rad));
                 }
             }
-            var step2 = dir * speed * dt;
+            var move = dir * speed * dt;
             // Terrain is checked at the next position before moving, so a crow never ends a frame
             // inside a wall.
-            if (Technique.OverlapsTerrain(pos + step2, 0.15f))
+            if (Technique.OverlapsTerrain(pos + move, 0.15f))
             {
                 if (mode == Mode.Bomb) { Detonate(); return; }
                 StartFade(true);
                 return;
             }
-            pos += step2;
+            pos += move;
 
             // Wherever they fly they scrub the glyphs that were already there.
             if (mode == Mode.Slash) CxAim.EraseNear(pos, 0.45f, s.P, WfColors.Steel);

@@ -36,8 +36,8 @@ namespace CrossverseCards.Sections.Fusion
                 var incoming = __result.GetComponent<CardInfo>();
                 if (incoming == null || !WfWeapons.IsWeapon(incoming.cardName)) return;
                 var holder = UpgradeSlot.Picker(__instance);
-                var held1 = WfWeapons.Held(holder);
-                var fusion = WfFusions.For(held1, incoming.cardName);
+                var heldWeapon = WfWeapons.Held(holder);
+                var fusion = WfFusions.For(heldWeapon, incoming.cardName);
                 // Skips the swap when the picker already owns the fusion or it is already in this
                 // hand, so a title is never offered twice.
                 if (fusion == null || Owns(holder, fusion.Title) || InHand(__instance, fusion.Title)) return;
@@ -45,7 +45,7 @@ namespace CrossverseCards.Sections.Fusion
                 if (card == null) return;
                 __result = card.gameObject;
                 // Logged once per fusion index, not on every deal.
-                WfLog.Once("deal:" + fusion.Index, incoming.cardName + " dealt to a " + held1 + " holder became " + fusion.Title + ".");
+                WfLog.Once("deal:" + fusion.Index, incoming.cardName + " dealt to a " + heldWeapon + " holder became " + fusion.Title + ".");
             }
             catch (Exception e) { WfLog.Warn("deal", e); }
         }
