@@ -1,189 +1,167 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
+using HarmonyLib;
+using UnboundLib;
+using UnboundLib.Networking;
+using CrossverseCards.Core;
+using CrossverseCards.Util;
 
 namespace CrossverseCards.Sections.StarWars
 {
-    // Readable 2-3 digit numbers for card descriptions.
-    internal static class SwFmt
+    /// <summary>
+    /// Targeting helpers shared by the Star Wars cards.
+    /// </summary>
+    internal static class SwAim
     {
         /// <summary>
-        /// Under 10 s one decimal is kept and a trailing zero dropped: 0.9 gives "0.9s", 2.0 gives
-        /// "2s", 12.4 gives "12s".
+        /// Read by reflection; if the field is not found this stays null and ShooterDecides falls
+        /// back to ownership of the shooter.
         /// </summary>
-        internal static string Secs(float v) => v.ToString(v < 10f ? "0.#" : "0") + "s";
-        internal static string Num(float v) => v.ToString("0");
-        /// <summary>
-        /// One optional decimal: 3.2 gives "3.2", 11 gives "11".
-        /// </summary>
-        internal static string Dist(float v) => v.ToString("0.#");
-        /// <summary>
-        /// Takes a fraction, not a percent: 0.25 gives "25%", 0.333 gives "33%".
-        /// </summary>
-        internal static string Share(float v) => Mathf.RoundToInt(v * 100f) + "%";
-    }
-
-    // Card logs log once, from the first component that actually runs.
-    internal static class SwLog
-    {
-        /// <summary>
-        /// Static, so a key logs at most once per game session, whatever number of components or
-        /// rounds use it.
-        /// </summary>
-        private static readonly HashSet<string> Seen = new HashSet<string>();
+        private static readonly FieldInfo HasControlField = AccessTools.Field(typeof(ProjectileHit), "hasControl");
 
         /// <summary>
-        /// The key alone decides; a later call with the same key and a different message is
-        /// dropped.
+        /// Enemy means another living, active player on a different team; a null owner or target is
+        /// never an enemy.
         /// </summary>
-        internal static void Once(string key, string message)
+        internal static bool IsEnemy(Player owner, Player p)
         {
-            if (Seen.Add(key))
-            {
-                // The null check lets this run before the plugin's logger is set up, at the cost
-                // of dropping the message.
-                Plugin.Log?.LogInfo($"[STAR WARS] {message}");
-            }
+            return p != null && owner != null && p != owner && p.data != null && !p.data.dead
+                   && p.gameObject.activeInHierarchy && p.teamID != owner.teamID;
         }
 
-        // Component attach failures are logged so a card breaking through an update is findable
-        // in the log instead of failing silently.
-        internal static void Warn(string where, Exception e)
-            => Plugin.Log?.LogWarning($"[STAR WARS] {where}: {(e.InnerException ?? e).Message}");
+        /// <summary>True while a player's own block is guarding (and may therefore shrug effects off).</summary>
+        internal static bool Blocking(Player p)
+        {
+            return p != null && p.data != null && p.data.block != null && p.data.block.IsBlocking();
+        }
+
+        /// <summary>Beam and texture size scale with the bearer.</summary>
+        internal static float Scale(Player p) { return p == null ? 1f : Mathf.Clamp(Mathf.Abs(p.transform.lossyScale.x), 0.8f, 1.8f); }
+
+        /// <summary>Counter-clockwise 2D rotation, degrees.</summary>
+        internal static Vector2 Rotate(Vector2 v, float deg)
+        {
+            float r = deg * Mathf.Deg2Rad, c = Mathf.Cos(r), s = Mathf.Sin(r);
+            return new Vector2(v.x * c - v.y * s, v.x * s + v.y * c);
+        }
+
+        /// <summary>
+        /// Snapshots the player list with ToArray so the caller may change it while iterating;
+        /// yields nothing before the manager exists.
+        /// </summary>
+        internal static IEnumerable<Player> Enemies(Player owner)
+        {
+            if (PlayerManager.instance == null) yield break;
+            foreach (Player c in PlayerManager.instance.players.ToArray())
+                if (IsEnemy(owner, c)) yield return c;
+        }
+
+        /// <summary>Whether THIS client may change a cluster entry.</summary>
+        internal static bool ShooterDecides(Bullets.Entry e)
+        {
+            // Any reflection failure is swallowed so the ownership check below still answers.
+            try { if (e.Hit != null && HasControlField != null) return (bool)HasControlField.GetValue(e.Hit); }
+            catch { }
+            return e.Owner != null && Players.IsLocal(e.Owner.data);
+        }
+
+        /// <summary>Damage of a detected bullet after the game's multiplier (0 means none).</summary>
+        internal static float BulletDamage(ProjectileHit h) { return h == null ? 0f : Mathf.Max(0f, h.damage * h.dealDamageMultiplierr); }
+
+        /// <summary>Erases the nearest enemy bullet copy near a point that this client does not control.</summary>
+        internal static void EraseRemoteCopy(Player protect, Vector2 at, Color poof)
+        {
+            // Only copies within 1.8 units of the point are considered; the nearest one wins.
+            Bullets.Entry best = null;
+            float bestD = 1.8f;
+            foreach (Bullets.Entry e in Bullets.All())
+            {
+                // Skips copies this client controls, so only remote replicas are erased here.
+                if (e.Go == null || !Bullets.IsEnemyOf(e, protect) || ShooterDecides(e)) continue;
+                float d = Vector2.Distance(e.Go.transform.position, at);
+                if (d < bestD) { best = e; bestD = d; }
+            }
+            if (best != null) Bullets.Erase(best, poof);
+        }
     }
 
-    // Live components of a kind.
-    internal static class SwRegistry<T> where T : Component
+    /// <summary>
+    /// The networked path for launch and heal.
+    /// </summary>
+    public static class SwNet
     {
-        /// <summary>
-        /// Components add and remove themselves; entries can still be destroyed Unity objects,
-        /// which the null check below skips.
-        /// </summary>
-        internal static readonly List<T> All = new List<T>();
-
-        // Callbacks iterate over a snapshot, so adding or removing from inside one cannot break the loop.
-        internal static void ForEach(Action<T> a)
+        /// <summary>Yanks the victim's body along a velocity, capping how much existing momentum is kept.</summary>
+        internal static void Launch(Player target, Vector2 velocity, float flying)
         {
-            foreach (T x in All.ToArray())
+            // Applied locally first, then sent to the others; each receiver acts only if it owns
+            // the victim.
+            if (target == null) return;
+            SwLaunch(target.playerID, velocity.x, velocity.y, flying);
+            if (Players.Networked) NetworkingManager.RPC_Others(typeof(SwNet), nameof(SwLaunch),
+                target.playerID, velocity.x, velocity.y, flying);
+        }
+
+        [UnboundRPC]
+        public static void SwLaunch(int playerID, float vx, float vy, float flying)
+        {
+            Player p = Players.ById(playerID);
+            // Only the client that owns the victim writes its velocity, so the change is made
+            // once.
+            if (p == null || p.data == null || p.data.dead || !Players.IsLocal(p.data)) return;
+            // A guarding or held player ignores the launch entirely, including the flying
+            // extension.
+            if (SwAim.Blocking(p) || SwHeld.IsHeld(p)) return;
+            try
             {
-                // Unity's overloaded != treats destroyed components as null, so stale entries are
-                // skipped rather than invoked.
-                if (x != null)
+                if (VelocityField != null && p.data.playerVel != null)
                 {
-                    a(x);
+                    Vector2 cur = (Vector2)VelocityField.GetValue(p.data.playerVel);
+                    Vector2 add = new Vector2(vx, vy);
+                    // Only momentum already moving along the launch direction counts; momentum
+                    // against it is dropped.
+                    float along = add.sqrMagnitude > 0.0001f ? Mathf.Max(0f, Vector2.Dot(cur, add.normalized)) : 0f;
+                    // The kept momentum is capped at 8. Example: launch (10,0) while moving (15,0)
+                    // gives (18,0); while moving (-15,0) it gives (10,0).
+                    Vector2 next = add + (add.sqrMagnitude > 0.0001f ? add.normalized * Mathf.Min(along, 8f) : Vector2.zero);
+                    VelocityField.SetValue(p.data.playerVel, next);
                 }
+                // Flying flags only extend.
+                if (flying > 0f && p.data.healthHandler != null)
+                    p.data.healthHandler.flyingFor = Mathf.Max(p.data.healthHandler.flyingFor, flying);
             }
-        }
-    }
-
-    // How many copies of a card a player has, capped.
-    internal static class SwStack
-    {
-        /// <summary>
-        /// Uncapped and can be 0; exact, case-sensitive title match, so a renamed card stops
-        /// counting.
-        /// </summary>
-        internal static int Count(Player p, string title)
-        {
-            if (p == null || p.data == null || p.data.currentCards == null)
-            {
-                return 0;
-            }
-
-            int n = 0;
-            foreach (CardInfo c in p.data.currentCards)
-            {
-                if (c != null && c.cardName == title)
-                {
-                    n++;
-                }
-            }
-
-            return n;
+            catch (Exception ex) { SwLog.Warn("Launch", ex); }
         }
 
-        /// <summary>
-        /// At least 1 even with no copies, so callers holding the effect always get base power. A
-        /// cap of 0 or below acts as 1.
-        /// </summary>
-        internal static int Copies(Player p, string title, int cap)
-            => Mathf.Clamp(Count(p, title), 1, Mathf.Max(1, cap));
-
-        // Power that grows in a straight line: one copy is 1, two copies 1 + per, three 1 + 2*per.
-        internal static float Linear(Player p, string title, int cap, float per)
-            => 1f + Mathf.Max(0f, per) * (Copies(p, title, cap) - 1);
-
-        // Multipliers that compound: 0.7 then 0.49, so each copy is noticeably better.
-        internal static float Pow(Player p, string title, int cap, float mult)
-            => Mathf.Pow(Mathf.Clamp(mult, 0.05f, 1f), Copies(p, title, cap) - 1);
-
-        // True while the player carries the Force Saber Sweep effect. Unlike the card titles above,
-        // this uses the component the cards mount.
-        internal static bool Sweep(Player p)
-            => p != null && p.GetComponent<SwSaberSweepEffect>() != null;
-    }
-
-    // Which side of the Force a player is on, from the components the mastery cards mount.
-    internal static class SwForce
-    {
-        /// <summary>
-        /// A player could carry both components; each check is independent and does not rule out
-        /// the other.
-        /// </summary>
-        internal static bool Light(Player p) => p != null && p.GetComponent<SwLightSideEffect>() != null;
-        internal static bool Dark(Player p) => p != null && p.GetComponent<SwDarkSideEffect>() != null;
-
-        // Multipliers the mastery cards give the Force powers; 1 without the card.
-        internal static float Cooldown(Player p)
-            => Light(p) ? Mathf.Clamp(SwCfg.LiCooldown.Value, 0.1f, 5f) : 1f;
+        internal static readonly FieldInfo VelocityField =
+            AccessTools.Field(typeof(PlayerVelocity), "velocity");
 
         /// <summary>
-        /// Negative config values become 0, which removes that Force damage or launch rather than
-        /// reversing it.
+        /// Zero or negative amounts are ignored; every client applies the heal, since health is not
+        /// gated on ownership here.
         /// </summary>
-        internal static float Damage(Player p) => Dark(p) ? Mathf.Max(0f, SwCfg.DaDamage.Value) : 1f;
-        internal static float Launch(Player p) => Dark(p) ? Mathf.Max(0f, SwCfg.DaLaunch.Value) : 1f;
-
-        // Light Side Mastery: a heal every time one of the player's Force abilities fires.
-        internal static void OnUse(Player owner)
+        internal static void Heal(Player target, float amount)
         {
-            if (owner == null || !Light(owner))
-            {
-                return;
-            }
-
-            float heal = Mathf.Max(0f, SwCfg.LiHeal.Value);
-            // A zero setting turns the heal off without a network call.
-            if (heal <= 0f)
-            {
-                return;
-            }
-
-            // The heal goes through SwNet so it reaches every client.
-            SwNet.Heal(owner, heal);
-            SwLog.Once("lightside", $"Light Side Mastery healed {heal:0} on a Force power.");
+            if (target == null || amount <= 0f) return;
+            SwHeal(target.playerID, amount);
+            if (Players.Networked) NetworkingManager.RPC_Others(typeof(SwNet), nameof(SwHeal), target.playerID, amount);
         }
 
-        // Dark Side Mastery: lifesteal on Force damage. No lifesteal when the target is blocking.
-        internal static void OnDamage(Player owner, Player target, float damage)
+        [UnboundRPC]
+        public static void SwHeal(int playerID, float amount)
         {
-            // The blocking check uses the target, not the owner: a blocked hit gives no heal even
-            // when the damage call itself goes ahead.
-            if (owner == null || damage <= 0f || !Dark(owner) || SwAim.Blocking(target))
+            Player p = Players.ById(playerID);
+            if (p == null || p.data == null || p.data.dead || p.data.healthHandler == null) return;
+            p.data.healthHandler.Heal(amount);
+            // Heal effects are skipped for bodies that are not visible.
+            if (BodyVisibility.Visible(p))
             {
-                return;
+                Vector2 at = p.transform.position;
+                Fx.Flash(at, 2.2f * SwAim.Scale(p), SwColors.A(SwColors.Heal, 0.45f), 0.25f);
+                Fx.Sparks(at, Vector2.up, 120f, 6, 2f, 5f, SwColors.Heal, 0.45f, 0.1f);
             }
-
-            float heal = damage * Mathf.Max(0f, SwCfg.DaLifesteal.Value);
-            // Heals of half a point or less are dropped, so tiny lightning ticks do not each send
-            // a heal. At the default 0.3 a hit must deal more than about 1.67.
-            if (heal <= 0.5f)
-            {
-                return;
-            }
-
-            SwNet.Heal(owner, heal);
-            SwLog.Once("darkside", $"Dark Side Mastery drained {heal:0.#} from Force damage.");
         }
     }
 }
